@@ -1,0 +1,90 @@
+using AI_ZALSALIA.Core.Interfaces;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Platform.Storage;
+
+namespace AiZalsalia.Mac.Services;
+
+/// <summary>Диалоги файлов через Avalonia StorageProvider (без System.Windows.Forms).</summary>
+public sealed class MacDialogService : IDialogService
+{
+    private static Window? GetMainWindow()
+    {
+        if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            return desktop.MainWindow;
+        return null;
+    }
+
+    /// <summary>
+    /// Synchronous wrappers block on the async picker; calling them on the UI thread can deadlock
+    /// while the picker waits for that thread.
+    /// </summary>
+    public string[]? OpenFileDialog(string filter, bool multiselect)
+        => OpenFileDialogAsync(filter, multiselect).GetAwaiter().GetResult();
+
+    public string? SaveFileDialog(string filter, string defaultFileName)
+        => SaveFileDialogAsync(filter, defaultFileName).GetAwaiter().GetResult();
+
+    public async Task<string[]?> OpenFileDialogAsync(string filter, bool multiselect, CancellationToken cancellationToken = default)
+    {
+        // With no classic desktop lifetime or no main window there is no storage provider, and the
+        // dialog returns null as if cancelled.
+        var provider = GetMainWindow()?.StorageProvider;
+        if (provider is null)
+            return null;
+
+        var fileTypes = ParseFilter(filter);
+        var files = await provider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            AllowMultiple = multiselect,
+            FileTypeFilter = fileTypes
+        });
+
+        // The token is checked only after the picker closes; the picker itself cannot be
+        // cancelled.
+        cancellationToken.ThrowIfCancellationRequested();
+        return files?.Select(f => f.Path.LocalPath).ToArray();
+    }
+
+    public async Task<string?> SaveFileDialogAsync(string filter, string defaultFileName, CancellationToken cancellationToken = default)
+    {
+        var provider = GetMainWindow()?.StorageProvider;
+        if (provider is null)
+            return null;
+
+        var fileTypes = ParseFilter(filter);
+        var file = await provider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            SuggestedFileName = defaultFileName,
+            FileTypeChoices = fileTypes
+        });
+
+        cancellationToken.ThrowIfCancellationRequested();
+        return file?.Path.LocalPath;
+    }
+
+    private static IReadOnlyList<FilePickerFileType>? ParseFilter(string? filter)
+    {
+        if (string.IsNullOrWhiteSpace(filter))
+            return null;
+
+        // WinForms-style: "Label|*.pdf;*.docx" pairs
+        var parts = filter.Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var types = new List<FilePickerFileType>();
+
+        // Takes label and pattern pairs; an odd trailing label with no patterns is ignored.
+        // Example: "PDF|*.pdf;*.docx" gives type PDF with patterns ".pdf" and ".docx".
+        for (var i = 0; i + 1 < parts.Length; i += 2)
+        {
+            var label = parts[i];
+            // The leading asterisks are stripped, so "*.pdf" becomes ".pdf".
+            var patterns = parts[i + 1].Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Select(p => p.TrimStart('*'))
+                .ToList();
+            types.Add(new FilePickerFileType(label) { Patterns = patterns });
+        }
+
+        return types.Count > 0 ? types : null;
+    }
+}

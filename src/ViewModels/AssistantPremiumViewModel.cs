@@ -1,0 +1,50 @@
+using AI_YALP.Core.Interfaces;
+using System.Threading.Tasks;
+
+namespace ZenveVan.Mac.ViewModels;
+
+/// <summary>
+/// Базовый премиум-экран помощника с доступом по подписке.
+/// </summary>
+public abstract class AssistantPremiumViewModel : ViewModelBase
+{
+    protected AssistantPremiumViewModel(
+        string featureKey,
+        IAssistantSubscriptionUiAccess subscriptionAccess,
+        ISubscriptionUiService subscriptionUi)
+    {
+        // Each derived screen passes its own feature key; all gate state is delegated to this
+        // presenter.
+        Subscription = new SubscriptionGatePresenter(featureKey, subscriptionAccess, subscriptionUi);
+    }
+
+    public SubscriptionGatePresenter Subscription { get; }
+
+    public bool ShowSubscriptionPanel => Subscription.ShowSubscriptionPanel;
+    public bool ShowSubscriptionCta => Subscription.ShowSubscribeButton;
+    public bool ShowPlanBadge => Subscription.ShowIncludedBadge;
+    public string PlanBadgeLabel => Subscription.BadgeLabel;
+
+    /// <summary>
+    /// Alias of ShowSubscriptionPanel for bindings that use the premium naming.
+    /// </summary>
+    public bool ShowPremiumPanel => ShowSubscriptionPanel;
+    public string SubscribeButtonLabel => Subscription.SubscribeButtonLabel;
+    public string StatusLine => Subscription.StatusLine;
+    public string UsageLine => Subscription.UsageLine;
+
+    /// <summary>
+    /// Combines the screen's own precondition with the subscription gate; both must hold for the
+    /// command to run.
+    /// </summary>
+    protected bool CanRunWhenSubscribed(bool baseCanRun)
+        => baseCanRun && Subscription.CanRun();
+
+    protected Task RefreshSubscriptionAccessAsync() => Subscription.RefreshAsync();
+
+    /// <summary>
+    /// Only asks the presenter to refresh; the forwarding properties here raise no change
+    /// notifications themselves.
+    /// </summary>
+    protected void NotifyPremiumProperties() => Subscription.Refresh();
+}

@@ -1,0 +1,38 @@
+using AI_YALP.Core.Navigation;
+using CommunityToolkit.Mvvm.Input;
+
+namespace ZenveVan.Mac.ViewModels;
+
+public partial class CampaignChoiceViewModel : ViewModelBase
+{
+    /// <summary>
+    /// Raised with the next route and a mode tag; the tag is the only difference between generation
+    /// and formatting.
+    /// </summary>
+    public event Action<AppRoute, string>? ChoiceCompleted;
+
+    [RelayCommand]
+    private void ChooseGeneration()
+    {
+        ChoiceCompleted?.Invoke(AppRoute.Planning, "generation");
+    }
+
+    [RelayCommand]
+    private void ChooseDefense()
+    {
+        ChoiceCompleted?.Invoke(AppRoute.DefendPlanning, "defense");
+    }
+
+    [RelayCommand]
+    private void ChooseGost()
+    {
+        ChoiceCompleted?.Invoke(AppRoute.Planning, "gost");
+    }
+
+    [RelayCommand]
+    private void Skip()
+    {
+        // Skipping goes to the main hub and selects no mode.
+        ChoiceCompleted?.Invoke(AppRoute.MainHub, "skip");
+    }
+}
