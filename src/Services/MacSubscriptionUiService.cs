@@ -174,7 +174,7 @@ public sealed class MacSubscriptionUiService : ISubscriptionUiService
 
         SubscriptionPlanDto? selected = null;
         var owner = (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
-        var dialog = new BallotPurchaseWindow([], _state.Plans, _legalOptions, subscriptionOnly: true);
+        var dialog = new BallotPurchaseWindow([], _state.Plans, _legalOptions, subscriptionsOnly: true);
         dialog.SubscriptionPlanSelected += plan => selected = plan;
         if (owner != null)
             await dialog.ShowDialog(owner).ConfigureAwait(true);

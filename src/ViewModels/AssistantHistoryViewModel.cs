@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using AI_YALP.Core.DTO.Assistant;
-using AI_YALP.Core.Interfaces;
-using AI_YALP.Core.Models.Assistant;
-using AI_YALP.Core.Navigation;
-using AI_YALP.Infrastructure.Services;
+using ZENVEVAN.Core.DTO.Assistant;
+using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Core.Models.Assistant;
+using ZENVEVAN.Core.Navigation;
+using ZENVEVAN.Infrastructure.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Collections.ObjectModel;
@@ -108,15 +108,15 @@ public sealed partial class AssistantHistoryViewModel : ViewModelBase
         // Task types without a mapped route produce null, and opening then does nothing.
         var route = SelectedSession.TaskType switch
         {
-            AssistantTaskType.DocumentAnalysis => AppRoute.AssistantDocument,
-            AssistantTaskType.PresentationArtifact => AppRoute.AssistantPresentation,
-            AssistantTaskType.DefenseCoach => AppRoute.AssistantDefense,
-            AssistantTaskType.FinalExam => AppRoute.AssistantExams,
-            AssistantTaskType.ResumeBuilder => AppRoute.AssistantResume,
-            AssistantTaskType.MockInterview => AppRoute.AssistantInterview,
-            AssistantTaskType.InternshipDocs => AppRoute.AssistantPractice,
-            AssistantTaskType.KnowledgeBase => AppRoute.AssistantKnowledge,
-            AssistantTaskType.AiMentor => AppRoute.AssistantMentor,
+            AssistantTaskType.DocumentAnalysis => AppRoute.DocumentAnalysis,
+            AssistantTaskType.Presentation => AppRoute.Presentation,
+            AssistantTaskType.DefensePrep => AppRoute.DefensePrep,
+            AssistantTaskType.Exam => AppRoute.Exam,
+            AssistantTaskType.Resume => AppRoute.Resume,
+            AssistantTaskType.Interview => AppRoute.Interview,
+            AssistantTaskType.PracticePack => AppRoute.PracticePack,
+            AssistantTaskType.KnowledgeBase => AppRoute.KnowledgeBase,
+            AssistantTaskType.Mentor => AppRoute.Mentor,
             _ => (AppRoute?)null
         };
         if (route.HasValue)
@@ -166,14 +166,14 @@ public sealed partial class AssistantHistoryViewModel : ViewModelBase
     public static string GetTaskLabel(AssistantTaskType taskType) => taskType switch
     {
         AssistantTaskType.DocumentAnalysis => "Анализ документа",
-        AssistantTaskType.DefenseCoach => "Подготовка к защите",
-        AssistantTaskType.InternshipDocs => "Практика",
-        AssistantTaskType.ResumeBuilder => "Резюме",
-        AssistantTaskType.MockInterview => "Собеседование",
-        AssistantTaskType.FinalExam => "Экзамены",
-        AssistantTaskType.PresentationArtifact => "Презентация",
+        AssistantTaskType.DefensePrep => "Подготовка к защите",
+        AssistantTaskType.PracticePack => "Практика",
+        AssistantTaskType.Resume => "Резюме",
+        AssistantTaskType.Interview => "Собеседование",
+        AssistantTaskType.Exam => "Экзамены",
+        AssistantTaskType.Presentation => "Презентация",
         AssistantTaskType.KnowledgeBase => "База знаний",
-        AssistantTaskType.AiMentor => "AI-наставник",
+        AssistantTaskType.Mentor => "AI-наставник",
         _ => taskType.ToString()
     };
 

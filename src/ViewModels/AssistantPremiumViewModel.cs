@@ -1,4 +1,4 @@
-using AI_YALP.Core.Interfaces;
+using ZENVEVAN.Core.Interfaces;
 using System.Threading.Tasks;
 
 namespace ZenveVan.Mac.ViewModels;

@@ -1,8 +1,8 @@
 using System.Collections.ObjectModel;
-using AI_YALP.Core.DTO.Subscriptions;
-using AI_YALP.Core.Interfaces;
-using AI_YALP.Core.Models;
-using AI_YALP.Core.Options;
+using ZENVEVAN.Core.DTO.Subscriptions;
+using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Core.Models;
+using ZENVEVAN.Core.Options;
 using ZenveVan.Mac.Services;
 using ZenveVan.Mac.Views;
 using Avalonia.Controls.ApplicationLifetimes;

@@ -1,4 +1,4 @@
-using AI_YALP.Core.Navigation;
+using ZENVEVAN.Core.Navigation;
 using CommunityToolkit.Mvvm.Input;
 
 namespace ZenveVan.Mac.ViewModels;
@@ -14,25 +14,25 @@ public partial class CampaignChoiceViewModel : ViewModelBase
     [RelayCommand]
     private void ChooseGeneration()
     {
-        ChoiceCompleted?.Invoke(AppRoute.Planning, "generation");
+        ChoiceCompleted?.Invoke(AppRoute.Generation, "generation");
     }
 
     [RelayCommand]
     private void ChooseDefense()
     {
-        ChoiceCompleted?.Invoke(AppRoute.DefendPlanning, "defense");
+        ChoiceCompleted?.Invoke(AppRoute.DefensePrep, "defense");
     }
 
     [RelayCommand]
     private void ChooseGost()
     {
-        ChoiceCompleted?.Invoke(AppRoute.Planning, "gost");
+        ChoiceCompleted?.Invoke(AppRoute.Generation, "gost");
     }
 
     [RelayCommand]
     private void Skip()
     {
         // Skipping goes to the main hub and selects no mode.
-        ChoiceCompleted?.Invoke(AppRoute.MainHub, "skip");
+        ChoiceCompleted?.Invoke(AppRoute.Home, "skip");
     }
 }

@@ -1,12 +1,12 @@
 using System.Collections.ObjectModel;
-using AI_YALP.Core.Documents;
-using AI_YALP.Core.DTO.Assistant;
-using AI_YALP.Core.Interfaces;
-using AI_YALP.Core.Models;
-using AI_YALP.Core.Models.Assistant;
-using AI_YALP.Core.Navigation;
-using AI_YALP.Infrastructure.Export;
-using AI_YALP.Infrastructure.Services;
+using ZENVEVAN.Core.Documents;
+using ZENVEVAN.Core.DTO.Assistant;
+using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Core.Models;
+using ZENVEVAN.Core.Models.Assistant;
+using ZENVEVAN.Core.Navigation;
+using ZENVEVAN.Infrastructure.Export;
+using ZENVEVAN.Infrastructure.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -226,7 +226,7 @@ public partial class DefensePrepViewModel : AssistantPremiumViewModel
         try
         {
             AssistantSessionsPageDto sessions = await _assistant
-                .GetSessionsAsync(AssistantTaskType.Analyze, 1, 30)
+                .GetSessionsAsync(AssistantTaskType.DocumentAnalysis, 1, 30)
                 .ConfigureAwait(true);
             AnalysisSessions.Clear();
             // Only completed analyses are offered as sources; the page holds at most 30 sessions

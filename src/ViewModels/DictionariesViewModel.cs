@@ -1,8 +1,8 @@
 using System.Collections.ObjectModel;
-using AI_YALP.Core.Interfaces;
-using AI_YALP.Core.Models;
-using AI_YALP.Core.Models.Moderation;
-using AI_YALP.Core.Security;
+using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Core.Models;
+using ZENVEVAN.Core.Models.Moderation;
+using ZENVEVAN.Core.Security;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -7,8 +7,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using AI_YALP.Core.Interfaces;
-using AI_YALP.Core.Models;
+using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Core.Models;
 using Microsoft.Extensions.Logging;
 
 namespace ZenveVan.Mac.ViewModels

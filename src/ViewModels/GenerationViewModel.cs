@@ -5,11 +5,11 @@ using System.Linq;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using AI_YALP.Core.DTO;
-using AI_YALP.Core.Helpers;
-using AI_YALP.Core.Interfaces;
-using AI_YALP.Core.Models;
-using AI_YALP.Core.Services;
+using ZENVEVAN.Core.DTO;
+using ZENVEVAN.Core.Helpers;
+using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Core.Models;
+using ZENVEVAN.Core.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
@@ -599,7 +599,7 @@ public partial class GenerationViewModel : ViewModelBase
         };
         // The date in the suggested name is local time, e.g. AiYalp_20240131.pdf; a cancelled
         // dialog returns null or empty and nothing is written.
-        var path = _dialogs.SaveFileDialog($"Документы|*.{ext}", $"AiYalp_{DateTime.Now:yyyyMMdd}.{ext}");
+        var path = await _dialogs.SaveFileDialogAsync($"Документы|*.{ext}", $"AiYalp_{DateTime.Now:yyyyMMdd}.{ext}");
         if (string.IsNullOrEmpty(path))
             return;
 
@@ -680,7 +680,7 @@ public partial class GenerationViewModel : ViewModelBase
             return;
         }
 
-        var outputPath = _dialogs.SaveFileDialog("ZIP|*.zip", $"Работа_{DateTime.Now:yyyyMMdd_HHmm}.zip");
+        var outputPath = await _dialogs.SaveFileDialogAsync("ZIP|*.zip", $"Работа_{DateTime.Now:yyyyMMdd_HHmm}.zip");
         if (string.IsNullOrWhiteSpace(outputPath))
             return;
 

@@ -5,10 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using AI_YALP.Core.Interfaces;
-using AI_YALP.Core.Models;
-using AI_YALP.Core.Options;
-using AI_YALP.Core.Utilities;
+using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Core.Models;
+using ZENVEVAN.Core.Options;
+using ZENVEVAN.Core.Utilities;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
@@ -283,7 +283,7 @@ public partial class HistoryViewModel : ViewModelBase
             baseName = baseName[..40];
         // Example: theme "Essay", timestamp 2024-03-05, Docx gives "AiYalp_Essay_20240305.docx".
         var fileName = $"AiYalp_{baseName}_{entry.Timestamp:yyyyMMdd}.{ext}";
-        var path = _dialogs.SaveFileDialog($"Документы|*.{ext}", fileName);
+        var path = await _dialogs.SaveFileDialogAsync($"Документы|*.{ext}", fileName);
         // A null or empty path means the dialog was cancelled; nothing is exported.
         if (string.IsNullOrEmpty(path))
             return;

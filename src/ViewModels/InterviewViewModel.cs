@@ -1,8 +1,8 @@
 using ZenveVan.Mac.Services;
-using AI_YALP.Core;
-using AI_YALP.Core.DTO.Assistant;
-using AI_YALP.Core.Interfaces;
-using AI_YALP.Infrastructure.Services;
+using ZENVEVAN.Core;
+using ZENVEVAN.Core.DTO.Assistant;
+using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Infrastructure.Services;
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -1,6 +1,6 @@
-using AI_YALP.Core;
-using AI_YALP.Core.DTO.Knowledge;
-using AI_YALP.Core.Interfaces;
+using ZENVEVAN.Core;
+using ZENVEVAN.Core.DTO.Knowledge;
+using ZENVEVAN.Core.Interfaces;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Collections.ObjectModel;

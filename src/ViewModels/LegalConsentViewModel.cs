@@ -1,8 +1,8 @@
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using AI_YALP.Core.Interfaces;
-using AI_YALP.Core.Options;
+using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Core.Options;
 
 namespace ZenveVan.Mac.ViewModels;
 

@@ -1,9 +1,9 @@
 using System.Collections.ObjectModel;
 using System.Linq;
 using ZenveVan.Mac.ViewModels;
-using AI_YALP.Core;
-using AI_YALP.Core.DTO.Mentor;
-using AI_YALP.Core.Interfaces;
+using ZENVEVAN.Core;
+using ZENVEVAN.Core.DTO.Mentor;
+using ZENVEVAN.Core.Interfaces;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

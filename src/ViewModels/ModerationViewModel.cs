@@ -2,10 +2,10 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
-using AI_YALP.Core.DTO.Moderation;
-using AI_YALP.Core.Interfaces;
-using AI_YALP.Core.Models.Moderation;
-using AI_YALP.Core.Security;
+using ZENVEVAN.Core.DTO.Moderation;
+using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Core.Models.Moderation;
+using ZENVEVAN.Core.Security;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
-using AI_YALP.Core;
-using AI_YALP.Core.DTO.Assistant;
-using AI_YALP.Core.Interfaces;
-using AI_YALP.Core.Models.Assistant;
-using AI_YALP.Infrastructure.Export;
-using AI_YALP.Infrastructure.Services;
+using ZENVEVAN.Core;
+using ZENVEVAN.Core.DTO.Assistant;
+using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Core.Models.Assistant;
+using ZENVEVAN.Infrastructure.Export;
+using ZENVEVAN.Infrastructure.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

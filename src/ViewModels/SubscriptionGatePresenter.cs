@@ -87,7 +87,7 @@ public sealed class SubscriptionGatePresenter : ViewModelBase
     /// </summary>
     private void ApplyState(AssistantSubscriptionUiState state)
     {
-        IsLegacyMode = state.Mode == AssistantSubscriptionUiMode.LegacyNoEntitlement;
+        IsLegacyMode = state.Mode == AssistantSubscriptionUiMode.LegacyNoGating;
         ShowPaywall = state.ShowPaywall;
         ShowLimitExhausted = state.ShowLimitExhausted;
         ShowIncludedBadge = state.ShowIncludedBadge;

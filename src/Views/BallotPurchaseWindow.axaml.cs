@@ -1,8 +1,8 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using AI_YALP.Core.DTO.Subscriptions;
-using AI_YALP.Core.Interfaces;
-using AI_YALP.Core.Options;
+using ZENVEVAN.Core.DTO.Subscriptions;
+using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Core.Options;
 
 namespace ZenveVan.Mac.Views;
 

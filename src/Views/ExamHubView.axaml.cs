@@ -1,6 +1,6 @@
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.Input;
-using AI_YALP.Core.DTO.Assistant;
+using ZENVEVAN.Core.DTO.Assistant;
 
 namespace ZenveVan.Mac.Views;
 

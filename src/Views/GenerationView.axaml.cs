@@ -1,6 +1,6 @@
 using System;
 using System.ComponentModel;
-using AiYalp.ViewModels;
+using ZenveVan.Mac.ViewModels;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;

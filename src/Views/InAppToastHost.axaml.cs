@@ -1,5 +1,5 @@
-using AI_YALP.Core.Interfaces;
-using AI_YALP.Core.Models;
+using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Core.Models;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;

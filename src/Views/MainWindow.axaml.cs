@@ -3,8 +3,8 @@ using System.Threading;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
-using AI_YALP.Core.Interfaces;
-using AI_YALP.Infrastructure.Services;
+using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Infrastructure.Services;
 
 namespace ZenveVan.Mac.Views
 {

@@ -5,7 +5,7 @@ using Avalonia.Interactivity;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using AI_YALP.Core.Interfaces;
+using ZENVEVAN.Core.Interfaces;
 
 namespace ZenveVan.Mac.Views;
 

@@ -1,7 +1,7 @@
-using AI_ZALSALIA.Core.Interfaces;
+using ZENVEVAN.Core.Interfaces;
 using Microsoft.Extensions.Logging;
 
-namespace AiZalsalia.Mac.Services;
+namespace ZenveVan.Mac.Services;
 
 public sealed class MacErrorHandler : IErrorHandler
 {

@@ -1,13 +1,13 @@
 using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json;
-using AI_ZALSALIA.Core.DTO;
-using AI_ZALSALIA.Core.Interfaces;
-using AI_ZALSALIA.Core.Models;
-using AI_ZALSALIA.Infrastructure.Services;
+using ZENVEVAN.Core.DTO;
+using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Core.Models;
+using ZENVEVAN.Infrastructure.Services;
 using Microsoft.Extensions.Logging;
 
-namespace AiZalsalia.Mac.Services;
+namespace ZenveVan.Mac.Services;
 
 /// <summary>Баланс и after-the-fact покупка баллов для Avalonia (Windows/macOS).</summary>
 public sealed class MacBallotUiService : IBallotUiService

@@ -1,10 +1,10 @@
-using AI_ZALSALIA.Core.Interfaces;
+using ZENVEVAN.Core.Interfaces;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform.Storage;
 
-namespace AiZalsalia.Mac.Services;
+namespace ZenveVan.Mac.Services;
 
 /// <summary>Диалоги файлов через Avalonia StorageProvider (без System.Windows.Forms).</summary>
 public sealed class MacDialogService : IDialogService

@@ -1,7 +1,7 @@
-using AI_ZALSALIA.Core.Interfaces;
-using AI_ZALSALIA.Core.Models.Assistant;
+using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Core.Models.Assistant;
 
-namespace AiZalsalia.Mac.Services;
+namespace ZenveVan.Mac.Services;
 
 /// <summary>Cross-platform подписки ИИ-ассистента для Avalonia (Windows/macOS).</summary>
 public sealed class MacAssistantSubscriptionUiAccessService : IAssistantSubscriptionUiAccess
@@ -158,7 +158,7 @@ public sealed class MacAssistantSubscriptionUiAccessService : IAssistantSubscrip
     /// Maps the server's access answer; only the reason "subscription_limit_reached" is shown as an
     /// exhausted limit, every other denial as a paywall.
     /// </summary>
-    private static AssistantSubscriptionUiState MapAccess(AI_ZALSALIA.Core.DTO.Subscriptions.AssistantTaskAccessDto access)
+    private static AssistantSubscriptionUiState MapAccess(ZENVEVAN.Core.DTO.Subscriptions.AssistantTaskAccessDto access)
     {
         if (!access.Allowed && access.Reason == "subscription_limit_reached")
         {
@@ -231,7 +231,7 @@ public sealed class MacAssistantSubscriptionUiAccessService : IAssistantSubscrip
         {
             "DocumentAnalysis" => AssistantTaskType.DocumentAnalysis,
             "DefensePrep" => AssistantTaskType.DefensePrep,
-            "Practice" => AssistantTaskType.Practice,
+            "Practice" => AssistantTaskType.PracticePack,
             "Exam" => AssistantTaskType.Exam,
             "Resume" => AssistantTaskType.Resume,
             "Interview" => AssistantTaskType.Interview,

@@ -1,8 +1,8 @@
-namespace AiZalsalia.Mac.Services;
+namespace ZenveVan.Mac.Services;
 
-using AI_ZALSALIA.Core.Interfaces;
-using AiZalsalia.Mac.ViewModels;
-using AiZalsalia.Mac.Views;
+using ZENVEVAN.Core.Interfaces;
+using ZenveVan.Mac.ViewModels;
+using ZenveVan.Mac.Views;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -35,8 +35,8 @@ public sealed class MacLegalConsentLauncher
         var vm = scope.ServiceProvider.GetRequiredService<LegalConsentViewModel>();
         var tcs = new TaskCompletionSource<bool>();
         var window = new LegalConsentWindow { DataContext = vm };
-        // The view model must raise CloseRequested to finish; closing the window another way
-        // leaves the await below pending forever.
+        // Closing the window by its title bar counts as a refusal.
+        window.Closed += (_, _) => tcs.TrySetResult(false);
         vm.CloseRequested += accepted =>
         {
             tcs.TrySetResult(accepted);
