@@ -55,6 +55,47 @@ public class App : Application
       .CreateLogger();
 
     var services = new ServiceCollection();
+    ConfigureServices(services, configuration);
+
+    // No registrations may be added after this point, because the provider is built from the
+    // collection as it stands.
+    _services = services.BuildServiceProvider();
+
+    // Expired cache files are removed before any worker or screen starts, so none of them can read
+    // stale entries.
+    _services.GetRequiredService<IHistoryLocalCacheCleanup>().CleanupExpiredFiles();
+
+    _services.GetRequiredService<ZENVEVAN.Infrastructure.Moderation.SuggestionSyncBackgroundWorker>().Start();
+    _services.GetRequiredService<ZENVEVAN.Infrastructure.Services.ModeratorGrantNotificationWorker>().Start();
+    _services.GetRequiredService<ZENVEVAN.Infrastructure.Services.ModeratorReplyNotificationWorker>().Start();
+
+    // Runs without being awaited, so a failure in this call is never observed here and does not
+    // block startup.
+    _ = ZENVEVAN.Infrastructure.Services.StartupAnalyticsBootstrap.TrackStartupEventsAsync(
+      _services.GetRequiredService<IProductAnalyticsTracker>(),
+      "avalonia");
+
+    // Not awaited, so the window can be attached before the theme finishes loading.
+    _services.GetRequiredService<MacThemeService>().StartAsync();
+
+    // Only the classic desktop lifetime owns a main window. Under any other lifetime no session is
+    // started, while the workers above still run.
+    if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+    {
+      var session = _services.GetRequiredService<MacSessionCoordinator>();
+      session.Attach(desktop);
+      session.StartAsync();
+    }
+
+    // Runs last so the base behaviour sees a window already attached by the session coordinator.
+    base.OnFrameworkInitializationCompleted();
+  }
+
+  /// <summary>
+  /// Registers every service and view model of the program; the tests build their container here too.
+  /// </summary>
+  public static void ConfigureServices(IServiceCollection services, IConfiguration configuration)
+  {
     // dispose: true hands the global Serilog logger to the container, so disposing the provider
     // flushes and closes the log file.
     services.AddLogging(b => b.AddSerilog(dispose: true));
@@ -132,38 +173,5 @@ public class App : Application
     services.AddTransient<MentorChatViewModel>();
     services.AddTransient<OnboardingViewModel>();
     services.AddTransient<CampaignChoiceViewModel>();
-
-    // No registrations may be added after this point, because the provider is built from the
-    // collection as it stands.
-    _services = services.BuildServiceProvider();
-
-    // Expired cache files are removed before any worker or screen starts, so none of them can read
-    // stale entries.
-    _services.GetRequiredService<IHistoryLocalCacheCleanup>().CleanupExpiredFiles();
-
-    _services.GetRequiredService<ZENVEVAN.Infrastructure.Moderation.SuggestionSyncBackgroundWorker>().Start();
-    _services.GetRequiredService<ZENVEVAN.Infrastructure.Services.ModeratorGrantNotificationWorker>().Start();
-    _services.GetRequiredService<ZENVEVAN.Infrastructure.Services.ModeratorReplyNotificationWorker>().Start();
-
-    // Runs without being awaited, so a failure in this call is never observed here and does not
-    // block startup.
-    _ = ZENVEVAN.Infrastructure.Services.StartupAnalyticsBootstrap.TrackStartupEventsAsync(
-      _services.GetRequiredService<IProductAnalyticsTracker>(),
-      "avalonia");
-
-    // Not awaited, so the window can be attached before the theme finishes loading.
-    _services.GetRequiredService<MacThemeService>().StartAsync();
-
-    // Only the classic desktop lifetime owns a main window. Under any other lifetime no session is
-    // started, while the workers above still run.
-    if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-    {
-      var session = _services.GetRequiredService<MacSessionCoordinator>();
-      session.Attach(desktop);
-      session.StartAsync();
-    }
-
-    // Runs last so the base behaviour sees a window already attached by the session coordinator.
-    base.OnFrameworkInitializationCompleted();
   }
 }

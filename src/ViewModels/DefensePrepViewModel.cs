@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using ZENVEVAN.Core.Documents;
 using ZENVEVAN.Core.DTO.Assistant;
 using ZENVEVAN.Core.Interfaces;
 using ZENVEVAN.Core.Models;

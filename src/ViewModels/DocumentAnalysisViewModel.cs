@@ -8,7 +8,6 @@ using ZENVEVAN.Infrastructure.Export;
 using ZENVEVAN.Infrastructure.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ZENVEVAN.Core.Documents;
 
 namespace ZenveVan.Mac.ViewModels;
 

@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -12,7 +11,7 @@ public partial class GenerationView
     /// <summary>
     /// Item layout for a reference file: the file text and a button that removes it.
     /// </summary>
-    private static readonly IDataTemplate ReferenceFileItemTemplate = new FuncDataTemplate<object>((_, _) =>
+    private static Grid BuildFileListItem()
     {
         // The star column gives the text all leftover width so trimming applies; the button keeps
         // its natural size.
@@ -41,11 +40,11 @@ public partial class GenerationView
         // The template sits inside the items control, so its DataContext is the file; the command
         // is looked up on the element named RootView instead, whose DataContext holds the remove
         // command.
-        removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveReferenceFileCommand") { ElementName = "RootView" });
+        removeButton.Bind(Button.CommandProperty, new Binding("DataContext.Files.RemoveSelectedCommand") { ElementName = "RootView" });
         // An empty binding passes the item itself, telling the command which file to remove.
         removeButton.Bind(Button.CommandParameterProperty, new Binding());
         grid.Children.Add(removeButton);
 
         return grid;
-    });
+    }
 }

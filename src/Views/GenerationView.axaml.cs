@@ -16,6 +16,11 @@ namespace ZenveVan.Mac.Views;
 
 public partial class GenerationView : UserControl
 {
+    public GenerationView()
+    {
+        InitializeComponent();
+    }
+
     /// <summary>
     /// Builds the whole visual tree in code: form column, preview column and tips column, separated
     /// by 12-pixel gap columns. All bindings are by path against the DataContext, so a renamed
@@ -29,7 +34,7 @@ public partial class GenerationView : UserControl
         Name = "RootView";
         nameScope.Register("RootView", this);
 
-        var form = Stack(
+        var form = SpacedStack(12,
             BuildStudentCard(),
             BuildTeacherSearchCard(),
             BuildTeacherManualCard(),
@@ -89,19 +94,19 @@ public partial class GenerationView : UserControl
         universityLabel.Margin = new Thickness(0, 12, 0, 0);
 
         var universityHint = new TextBlock { Classes = { "hint" }, Margin = new Thickness(0, 6, 0, 0) };
-        universityHint.Bind(TextBlock.TextProperty, new Binding("UniversityHint"));
+        universityHint.Bind(TextBlock.TextProperty, new Binding("OtherUniversityHint"));
 
         var customUniversity = SpacedStack(0,
             FieldLabel("Полное название ВУЗа"),
-            Input("UniversityFullName"),
+            Input("CustomUniversityName"),
             FieldLabel("Факультет / институт / кафедра"),
-            Input("Faculty"),
+            Input("CustomFacultyName"),
             FieldLabel("Город"),
-            Input("City"));
+            Input("CustomCity"));
         customUniversity.Margin = new Thickness(0, 12, 0, 0);
         // The full name, faculty and city fields show only for a custom university; their bound
         // values stay in the view model while hidden.
-        customUniversity.Bind(Visual.IsVisibleProperty, new Binding("IsCustomUniversity"));
+        customUniversity.Bind(Visual.IsVisibleProperty, new Binding("IsOtherUniversity"));
 
         return Card(SpacedStack(0,
             SectionTitle("Данные студента"),
@@ -109,25 +114,21 @@ public partial class GenerationView : UserControl
             Input("StudentFullName"),
             groupRow,
             universityLabel,
-            Select("Universities", "SelectedUniversity"),
+            Select("UniversityOptions", "SelectedUniversity"),
             universityHint,
             customUniversity));
     }
 
     private static Border BuildTeacherSearchCard()
     {
-        var search = Input("TeacherSearchText");
+        var search = Input("TeacherSearch");
         search.Watermark = "Поиск…";
 
-        var card = Card(SpacedStack(0,
+        return Card(SpacedStack(0,
             SectionTitle("Преподаватель"),
             FieldLabel("ФИО (подсказки при вводе)"),
             search,
-            Select("TeacherSuggestions", "SelectedTeacher", "FullName")));
-        // The search card shows only while suggestions exist; otherwise the manual teacher card,
-        // tied to IsCustomUniversity, covers entry.
-        card.Bind(Visual.IsVisibleProperty, new Binding("HasTeacherSuggestions"));
-        return card;
+            Select("FilteredTeachers", "SelectedTeacher", "FullName")));
     }
 
     private static Border BuildTeacherManualCard()
@@ -135,12 +136,12 @@ public partial class GenerationView : UserControl
         var card = Card(SpacedStack(0,
             SectionTitle("Преподаватель"),
             FieldLabel("ФИО преподавателя"),
-            Input("TeacherFullName"),
+            Input("ManualTeacherName"),
             FieldLabel("Должность преподавателя"),
-            Input("TeacherPosition")));
+            Input("ManualTeacherPosition")));
         // Shares its visibility source with the custom university fields, so the manual teacher
         // entry appears and disappears together with them.
-        card.Bind(Visual.IsVisibleProperty, new Binding("IsCustomUniversity"));
+        card.Bind(Visual.IsVisibleProperty, new Binding("IsOtherUniversity"));
         return card;
     }
 
@@ -149,13 +150,13 @@ public partial class GenerationView : UserControl
         return Card(SpacedStack(0,
             SectionTitle("Параметры работы"),
             FieldLabel("Модель ИИ"),
-            Select("AvailableModels", "SelectedModel", "DisplayName"),
+            Select("AiModels", "SelectedAiModel", "DisplayName"),
             FieldLabel("Тип работы"),
             Select("WorkTypes", "SelectedWorkType"),
             FieldLabel("Дисциплина"),
             Input("Discipline"),
             FieldLabel("Тема"),
-            Input("Topic")));
+            Input("Theme")));
     }
 
     /// <summary>
@@ -165,39 +166,39 @@ public partial class GenerationView : UserControl
     /// </summary>
     private Border BuildMaterialsCard(NameScope nameScope)
     {
-        var requirements = Input("AdditionalRequirements");
+        var requirements = Input("RequestText");
         requirements.Height = 100;
         requirements.AcceptsReturn = true;
         requirements.TextWrapping = TextWrapping.Wrap;
 
-        var attachButton = CommandButton("Прикрепить файлы", "btn-secondary", "Documents.AttachFilesCommand");
+        var attachButton = CommandButton("Прикрепить файлы", "btn-secondary", "Files.AddFilesCommand");
         attachButton.HorizontalAlignment = HorizontalAlignment.Left;
         attachButton.MinWidth = 160;
 
         var totalSize = new TextBlock { Classes = { "hint" }, VerticalAlignment = VerticalAlignment.Center };
-        totalSize.Bind(TextBlock.TextProperty, new Binding("Documents.TotalSizeText"));
+        totalSize.Bind(TextBlock.TextProperty, new Binding("Files.SizeLimitStatus"));
 
         var fileCount = new TextBlock { Classes = { "hint" }, VerticalAlignment = VerticalAlignment.Center };
         // The count is formatted by the binding, e.g. 3 becomes "Файлов: 3".
-        fileCount.Bind(TextBlock.TextProperty, new Binding("Documents.FileCount") { StringFormat = "Файлов: {0}" });
+        fileCount.Bind(TextBlock.TextProperty, new Binding("Files.FileCount") { StringFormat = "Файлов: {0}" });
 
         var summary = SpacedStack(12, totalSize, fileCount);
         summary.Orientation = Orientation.Horizontal;
         summary.Margin = new Thickness(0, 8, 0, 0);
 
-        // Maximum is 100, so SizeUsagePercent is read as a percentage; values above 100 show as a
+        // Maximum is 100, so SizeLimitPercent is read as a percentage; values above 100 show as a
         // full bar.
         var sizeUsage = new ProgressBar { Classes = { "subtle" }, Maximum = 100, Margin = new Thickness(0, 6, 0, 0) };
-        sizeUsage.Bind(RangeBase.ValueProperty, new Binding("Documents.SizeUsagePercent"));
+        sizeUsage.Bind(RangeBase.ValueProperty, new Binding("Files.SizeLimitPercent"));
 
         var sizeWarning = new TextBlock { Text = "Приближаетесь к лимиту размера файлов.", Classes = { "hint" } };
         SetDynamicForeground(sizeWarning, "WarningForegroundBrush");
-        sizeWarning.Bind(Visual.IsVisibleProperty, new Binding("Documents.IsNearSizeLimit"));
+        sizeWarning.Bind(Visual.IsVisibleProperty, new Binding("Files.IsNearSizeLimit"));
 
         var fileList = new ListBox { Name = "FileList", Classes = { "styled" }, Margin = new Thickness(0, 10, 0, 0) };
         nameScope.Register("FileList", fileList);
-        fileList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Documents.Files"));
-        fileList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Documents.SelectedPreviewFile"));
+        fileList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Files.Files"));
+        fileList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Files.SelectedFile"));
         // Handles both direct and bubbled double-taps, so a double-tap on an item's inner content
         // still reaches the list.
         fileList.AddHandler(InputElement.DoubleTappedEvent, FileList_DoubleTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
@@ -221,10 +222,10 @@ public partial class GenerationView : UserControl
 
     private static Border BuildExportCard()
     {
-        var formatColumn = Stack(FieldLabel("Формат"), Select("ExportFormats", "SelectedExportFormat"));
+        var formatColumn = Stack(FieldLabel("Формат"), Select("ExportFormats", "ExportFormat"));
         Grid.SetColumn(formatColumn, 0);
 
-        var templateColumn = Stack(FieldLabel("Шаблон"), Select("Templates", "SelectedTemplate"));
+        var templateColumn = Stack(FieldLabel("Шаблон"), Select("TemplateNames", "SelectedTemplate"));
         Grid.SetColumn(templateColumn, 2);
 
         var exportRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,12,*") };
@@ -240,7 +241,7 @@ public partial class GenerationView : UserControl
         cancelButton.MinHeight = 42;
         Grid.SetColumn(cancelButton, 0);
 
-        var retryButton = CommandButton("Повторить", "btn-secondary", "RetryCommand");
+        var retryButton = CommandButton("Повторить", "btn-secondary", "RegenerateCommand");
         retryButton.MinHeight = 42;
         Grid.SetColumn(retryButton, 2);
 
@@ -256,7 +257,7 @@ public partial class GenerationView : UserControl
 
         var status = new TextBlock { Margin = new Thickness(0, 10, 0, 0), Classes = { "hint" } };
         SetDynamicForeground(status, "TextBodyBrush");
-        status.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
+        status.Bind(TextBlock.TextProperty, new Binding("Status"));
 
         var notEnoughPoints = new TextBlock
         {
@@ -265,9 +266,9 @@ public partial class GenerationView : UserControl
             Margin = new Thickness(0, 8, 0, 0)
         };
         SetDynamicForeground(notEnoughPoints, "ErrorBrush");
-        // The leading "!" negates the bound value, so the warning shows whenever HasEnoughPoints
-        // is false.
-        notEnoughPoints.Bind(Visual.IsVisibleProperty, new Binding("!HasEnoughPoints"));
+        // The leading "!" negates the bound value, so the warning shows whenever
+        // IsCostWithinBalance is false.
+        notEnoughPoints.Bind(Visual.IsVisibleProperty, new Binding("!IsCostWithinBalance"));
 
         var card = Card(SpacedStack(0,
             SectionTitle("Генерация"),
@@ -293,7 +294,7 @@ public partial class GenerationView : UserControl
             TextWrapping = TextWrapping.Wrap
         };
 
-        var buyButton = CommandButton("Купить баллы или подписку", "btn-secondary", "Billing.OpenPurchaseCommand");
+        var buyButton = CommandButton("Купить баллы или подписку", "btn-secondary", "Ballot.ShowPurchaseWindowCommand");
         buyButton.HorizontalAlignment = HorizontalAlignment.Left;
         buyButton.MinWidth = 240;
 
@@ -309,7 +310,7 @@ public partial class GenerationView : UserControl
         title.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(title, 0);
 
-        var docxButton = CommandButton("DOCX", "btn-secondary", "ExportDocxCommand");
+        var docxButton = CommandButton("DOCX", "btn-secondary", "OpenDocxCommand");
         docxButton.MinWidth = 88;
         docxButton.MinHeight = 36;
         docxButton.Margin = new Thickness(0);
@@ -338,10 +339,10 @@ public partial class GenerationView : UserControl
             TextWrapping = TextWrapping.Wrap,
             Watermark = "Здесь появится текст сгенерированной работы…"
         };
-        preview.Bind(TextBox.TextProperty, new Binding("PreviewText"));
+        preview.Bind(TextBox.TextProperty, new Binding("GeneratedText"));
         Grid.SetRow(preview, 1);
 
-        var saveButton = CommandButton("Сохранить работу", "btn-primary", "SaveWorkCommand");
+        var saveButton = CommandButton("Сохранить работу", "btn-primary", "SaveCommand");
         saveButton.MinHeight = 44;
         saveButton.Margin = new Thickness(0);
 
@@ -465,9 +466,9 @@ public partial class GenerationView : UserControl
     /// </summary>
     private void FileList_DoubleTapped(object? sender, TappedEventArgs e)
     {
-        if (DataContext is GenerationViewModel viewModel && viewModel.Documents.SelectedPreviewFile is not null)
+        if (DataContext is GenerationViewModel viewModel && viewModel.Files.SelectedFile is not null)
         {
-            viewModel.Documents.ShowPreview();
+            viewModel.Files.OpenSelectedFileCommand.Execute(null);
         }
     }
 }

@@ -1,0 +1,8 @@
+namespace ZENVEVAN.Core.DTO.Assistant;
+
+public enum InterviewLevel
+{
+    Junior,
+    Middle,
+    Senior
+}

@@ -1,0 +1,9 @@
+namespace ZENVEVAN.Core.Interfaces;
+
+/// <summary>Проверка обновлений клиента.</summary>
+public interface IAutoUpdateService
+{
+    void ScheduleCheckOnStartup();
+
+    Task CheckAndApplyUpdatesAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,8 @@
+namespace ZENVEVAN.Core.Interfaces;
+
+/// <summary>Идентификатор вошедшего пользователя.</summary>
+public interface ICurrentUserAccessor
+{
+    /// <summary>Бросает исключение, если никто не вошёл.</summary>
+    Guid GetRequiredUserId();
+}

@@ -1,0 +1,7 @@
+namespace ZENVEVAN.Core.Interfaces;
+
+/// <summary>Типы работ, доступные для генерации.</summary>
+public interface IUniversityRequirementsService
+{
+    Task<IReadOnlyList<string>> GetAvailableTypesAsync();
+}

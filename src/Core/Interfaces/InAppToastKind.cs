@@ -1,0 +1,9 @@
+namespace ZENVEVAN.Core.Interfaces;
+
+public enum InAppToastKind
+{
+    Info,
+    Success,
+    Warning,
+    Error
+}
