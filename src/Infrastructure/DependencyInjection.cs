@@ -35,6 +35,7 @@ public static partial class DependencyInjection
         AddGenerationServices(services);
         AddHistoryServices(services);
         AddAssistantServices(services);
+        AddAssistantToolsServices(services);
         return services;
     }
 
@@ -47,4 +48,6 @@ public static partial class DependencyInjection
     static partial void AddHistoryServices(IServiceCollection services);
 
     static partial void AddAssistantServices(IServiceCollection services);
+
+    static partial void AddAssistantToolsServices(IServiceCollection services);
 }

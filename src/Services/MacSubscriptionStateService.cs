@@ -54,23 +54,23 @@ public sealed class MacSubscriptionStateService : ISubscriptionStateService
 
         try
         {
-            var refresh = await _client.RefreshAsync(cancellationToken).ConfigureAwait(false);
+            var refresh = await _client.RefreshAsync(cancellationToken).ConfigureAwait(true);
             _current = refresh.Current ?? new CurrentSubscriptionDto();
             _usage = refresh.Usage;
 
-            var transactions = await _client.GetTransactionsAsync(1, 50, cancellationToken).ConfigureAwait(false);
+            var transactions = await _client.GetTransactionsAsync(1, 50, cancellationToken).ConfigureAwait(true);
             _transactions = transactions;
 
             if (_plans.Count == 0)
             {
-                var plans = await _client.GetPlansAsync(cancellationToken).ConfigureAwait(false);
+                var plans = await _client.GetPlansAsync(cancellationToken).ConfigureAwait(true);
                 _plans = plans;
             }
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Subscription refresh failed, falling back to partial reload");
-            await LoadAllAsync(cancellationToken).ConfigureAwait(false);
+            await LoadAllAsync(cancellationToken).ConfigureAwait(true);
         }
         finally
         {
@@ -83,7 +83,7 @@ public sealed class MacSubscriptionStateService : ISubscriptionStateService
     {
         try
         {
-            var result = await _client.CancelAsync(cancellationToken).ConfigureAwait(false);
+            var result = await _client.CancelAsync(cancellationToken).ConfigureAwait(true);
             if (!result.Success)
             {
                 _notifications.ShowError(result.ErrorMessage ?? "Не удалось отменить подписку.");
@@ -100,7 +100,7 @@ public sealed class MacSubscriptionStateService : ISubscriptionStateService
                 _notifications.ShowInfo("Подписка отменена.");
             }
 
-            await RefreshAsync(cancellationToken).ConfigureAwait(false);
+            await RefreshAsync(cancellationToken).ConfigureAwait(true);
             return true;
         }
         catch (Exception ex)
@@ -117,16 +117,16 @@ public sealed class MacSubscriptionStateService : ISubscriptionStateService
 
         try
         {
-            var plans = await _client.GetPlansAsync(cancellationToken).ConfigureAwait(false);
+            var plans = await _client.GetPlansAsync(cancellationToken).ConfigureAwait(true);
             _plans = plans;
 
-            var current = await _client.GetCurrentAsync(cancellationToken).ConfigureAwait(false);
+            var current = await _client.GetCurrentAsync(cancellationToken).ConfigureAwait(true);
             _current = current;
 
-            var usage = await _client.GetUsageAsync(cancellationToken).ConfigureAwait(false);
+            var usage = await _client.GetUsageAsync(cancellationToken).ConfigureAwait(true);
             _usage = usage;
 
-            var transactions = await _client.GetTransactionsAsync(1, 50, cancellationToken).ConfigureAwait(false);
+            var transactions = await _client.GetTransactionsAsync(1, 50, cancellationToken).ConfigureAwait(true);
             _transactions = transactions;
         }
         catch (Exception ex)

@@ -62,8 +62,8 @@ public partial class AuthViewModel : ViewModelBase
         _settings = settings;
         _apiOptions = apiOptions;
         _logger = logger;
-        // Fire-and-forget: the constructor cannot await. If the user types before the load
-        // finishes, the remembered email overwrites the input; a failed load is never observed.
+        // Fire-and-forget: the constructor cannot await. An email typed before the load finishes
+        // is kept; a failed load is never observed.
         _ = LoadRememberedEmailAsync();
         CheckApiDomain();
     }
@@ -74,7 +74,8 @@ public partial class AuthViewModel : ViewModelBase
     private async Task LoadRememberedEmailAsync()
     {
         await _settings.LoadAsync();
-        Email = _settings.Get<string>("RememberedEmail") ?? string.Empty;
+        if (string.IsNullOrEmpty(Email))
+            Email = _settings.Get<string>("RememberedEmail") ?? string.Empty;
     }
 
     private void CheckApiDomain()

@@ -133,18 +133,16 @@ public partial class DefensePrepViewModel : AssistantPremiumViewModel
 
     public async Task OnNavigatedToAsync()
     {
-        if (_navigationState.DefenseSourceSessionId is { } sessionId)
+        var pendingSessionId = _navigationState.DefenseSourceSessionId;
+        // The pending source is consumed once, so a later return to this screen does not reapply it.
+        _navigationState.ClearDefenseSource();
+        await LoadSourcesAsync().ConfigureAwait(true);
+        if (pendingSessionId is { } sessionId)
         {
             SourceMode = DefensePrepSourceMode.FromAnalysis;
-            // The session is looked up before LoadSourcesAsync refills AnalysisSessions, so on a
-            // first visit, while the list is still empty, the selection stays null.
+            // Looked up after LoadSourcesAsync, so the list already holds the new analysis.
             SelectedAnalysisSession = AnalysisSessions.FirstOrDefault(s => s.Id == sessionId);
-            // The pending source is consumed once, so a later return to this screen does not
-            // reapply it.
-            _navigationState.ClearDefenseSource();
         }
-
-        await LoadSourcesAsync().ConfigureAwait(true);
     }
 
     /// <summary>
@@ -194,8 +192,6 @@ public partial class DefensePrepViewModel : AssistantPremiumViewModel
                 return;
             }
 
-            // Setting SourceMode raises OnSourceModeChanged, which re-queries every command, so
-            // CanEstimate is re-evaluated on that path.
             SourceMode = DefensePrepSourceMode.File;
             _selectedFilePath = result.FilePath;
             _plainText = result.PlainText;
@@ -212,6 +208,9 @@ public partial class DefensePrepViewModel : AssistantPremiumViewModel
             OnPropertyChanged(nameof(PreviewText));
             OnPropertyChanged(nameof(CharCountLabel));
             OnPropertyChanged(nameof(HasPreview));
+            // SourceMode, cost and result are often unchanged here, so the commands are re-queried
+            // for the new character count.
+            NotifyCommands();
         }
         catch (Exception ex)
         {
@@ -318,9 +317,15 @@ public partial class DefensePrepViewModel : AssistantPremiumViewModel
         if (string.IsNullOrWhiteSpace(path))
             return;
 
-        // An export failure is not caught here and propagates to the command.
-        await AssistantSimpleDocxExporter.ExportAsync(path, "Подготовка к защите", BuildExportSections()).ConfigureAwait(true);
-        _notifications.ShowSuccess("Файл сохранён.");
+        try
+        {
+            await AssistantSimpleDocxExporter.ExportAsync(path, "Подготовка к защите", BuildExportSections()).ConfigureAwait(true);
+            _notifications.ShowSuccess("Файл сохранён.");
+        }
+        catch (Exception ex)
+        {
+            await _errorHandler.HandleAsync(ex, "Не удалось сохранить файл").ConfigureAwait(true);
+        }
     }
 
     [RelayCommand]
@@ -415,6 +420,7 @@ public partial class DefensePrepViewModel : AssistantPremiumViewModel
     {
         OnPropertyChanged(nameof(CanEstimate));
         OnPropertyChanged(nameof(CanPrepare));
+        OnPropertyChanged(nameof(EstimatedCostLabel));
         BrowseFileCommand.NotifyCanExecuteChanged();
         EstimateCommand.NotifyCanExecuteChanged();
         PrepareCommand.NotifyCanExecuteChanged();

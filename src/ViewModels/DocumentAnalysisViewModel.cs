@@ -263,9 +263,16 @@ public partial class DocumentAnalysisViewModel : AssistantPremiumViewModel
         if (string.IsNullOrWhiteSpace(path))
             return;
 
-        // The text is written as UTF-8 so the Cyrillic headings survive.
-        await File.WriteAllTextAsync(path, BuildMarkdown(), Encoding.UTF8).ConfigureAwait(true);
-        _notifications.ShowSuccess("Файл сохранён.");
+        try
+        {
+            // The text is written as UTF-8 so the Cyrillic headings survive.
+            await File.WriteAllTextAsync(path, BuildMarkdown(), Encoding.UTF8).ConfigureAwait(true);
+            _notifications.ShowSuccess("Файл сохранён.");
+        }
+        catch (Exception ex)
+        {
+            await _errorHandler.HandleAsync(ex, "Не удалось сохранить файл").ConfigureAwait(true);
+        }
     }
 
     [RelayCommand(CanExecute = nameof(HasResult))]
@@ -281,9 +288,16 @@ public partial class DocumentAnalysisViewModel : AssistantPremiumViewModel
             return;
 
         var sections = BuildExportSections();
-        await AssistantSimpleDocxExporter.ExportAsync(path, "Анализ документа", sections).ConfigureAwait(true);
-        // The export is tracked only after the file has been written. A failed write throws before
-        // this point.
+        try
+        {
+            await AssistantSimpleDocxExporter.ExportAsync(path, "Анализ документа", sections).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            await _errorHandler.HandleAsync(ex, "Не удалось сохранить файл").ConfigureAwait(true);
+            return;
+        }
+        // The export is tracked only after the file has been written; a failed write returns above.
         await _analytics.TrackAsync("assistant_export_docx", new Dictionary<string, string>
         {
             ["task_type"] = "document_analysis",
@@ -412,6 +426,7 @@ public partial class DocumentAnalysisViewModel : AssistantPremiumViewModel
     {
         OnPropertyChanged(nameof(CanEstimate));
         OnPropertyChanged(nameof(CanAnalyze));
+        OnPropertyChanged(nameof(EstimatedCostLabel));
         BrowseFileCommand.NotifyCanExecuteChanged();
         EstimateCommand.NotifyCanExecuteChanged();
         AnalyzeCommand.NotifyCanExecuteChanged();

@@ -377,12 +377,21 @@ public partial class GenerationViewModel : ViewModelBase
 
     public async Task ReloadDictionariesAsync()
     {
+        // Everything is fetched before the lists are rebuilt, so overlapping reloads (a university
+        // change while one runs) leave no duplicate rows; a reload for a university that is no
+        // longer selected is dropped.
+        var university = SelectedUniversity;
+        var items = await _teacherRepo.GetAllAsync(university);
+        var local = await _localDict.GetLocalTeachersAsync();
+        var workTypes = await _requirementsService.GetAvailableTypesAsync();
+        var localWorkTypes = await _localDict.GetLocalWorkTypesAsync();
+        if (university != SelectedUniversity)
+            return;
+
         Teachers.Clear();
-        var items = await _teacherRepo.GetAllAsync(SelectedUniversity);
         foreach (var t in items)
             Teachers.Add(t);
 
-        var local = await _localDict.GetLocalTeachersAsync();
         foreach (var item in local)
         {
             // A local teacher is added only for the exact current university name (ordinal match)
@@ -394,10 +403,10 @@ public partial class GenerationViewModel : ViewModelBase
         }
 
         WorkTypes.Clear();
-        foreach (var wt in await _requirementsService.GetAvailableTypesAsync())
+        foreach (var wt in workTypes)
             WorkTypes.Add(wt);
 
-        foreach (var lw in await _localDict.GetLocalWorkTypesAsync())
+        foreach (var lw in localWorkTypes)
         {
             if (!WorkTypes.Contains(lw.Name))
                 WorkTypes.Add(lw.Name);

@@ -73,10 +73,10 @@ public partial class HistoryViewModel : ViewModelBase
 
         try
         {
-            Entries.Clear();
-            // Cleared before the await so a failed or slow fetch never leaves stale rows; on
-            // failure the catch also clears the filtered view.
             var entries = await _history.GetAllAsync().ConfigureAwait(true);
+            // Cleared after the await, so overlapping loads (hub tabs) never add their rows twice;
+            // on failure the catch clears both lists.
+            Entries.Clear();
             // Newest first; the list keeps this order because RefreshFilteredEntries copies
             // Entries in sequence.
             foreach (var entry in entries.OrderByDescending(x => x.Timestamp))
@@ -145,7 +145,7 @@ public partial class HistoryViewModel : ViewModelBase
             return;
         }
 
-        SelectedEntry.Tags.Add(tag);
+        SelectedEntry.Tags = [.. SelectedEntry.Tags, tag];
         PersistTags(SelectedEntry);
         NewTagText = string.Empty;
         RebuildAvailableTags();
@@ -161,8 +161,9 @@ public partial class HistoryViewModel : ViewModelBase
         if (string.IsNullOrWhiteSpace(tag) || SelectedEntry == null)
             return;
 
-        // Removes every case variant of the tag, matching how AddTag compares.
-        SelectedEntry.Tags.RemoveAll(t => t.Equals(tag, StringComparison.OrdinalIgnoreCase));
+        // Removes every case variant of the tag, matching how AddTag compares; a new list is
+        // assigned so the item raises its change and the chips update.
+        SelectedEntry.Tags = SelectedEntry.Tags.Where(t => !t.Equals(tag, StringComparison.OrdinalIgnoreCase)).ToList();
         PersistTags(SelectedEntry);
         RebuildAvailableTags();
         RefreshFilteredEntries();
@@ -305,9 +306,19 @@ public partial class HistoryViewModel : ViewModelBase
         if (item == null)
             return;
 
-        // Server delete runs first; if it throws, local tags and the list stay untouched and the
-        // exception leaves the command.
-        await _historyWrite.DeleteAsync(item.Entry.Id).ConfigureAwait(true);
+        // Server delete runs first; if it fails, local tags and the list stay untouched and the
+        // error is shown.
+        try
+        {
+            await _historyWrite.DeleteAsync(item.Entry.Id).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to delete history {Id}", item.Entry.Id);
+            _notifications.ShowError("Не удалось удалить запись: " + ex.Message);
+            return;
+        }
+
         // Writing an empty set drops this entry's local tags so they stop counting in
         // AvailableTags.
         _tagsStore.SetTags(item.Entry.Id, Array.Empty<string>());

@@ -12,6 +12,7 @@ public partial class KnowledgeBaseViewModel : AssistantPremiumViewModel
     private readonly IKnowledgeApiClient _knowledge;
     private readonly IUserNotificationService _notifications;
     private readonly IErrorHandler _errorHandler;
+    private Task _documentsLoad = Task.CompletedTask;
 
     public KnowledgeBaseViewModel(
         IKnowledgeApiClient knowledge,
@@ -122,8 +123,9 @@ public partial class KnowledgeBaseViewModel : AssistantPremiumViewModel
 
             Collections.Add(created);
             // Selecting the new collection starts a document load for it, which clears the
-            // document list first.
+            // document list first; it is awaited so the busy state covers it.
             SelectedCollection = created;
+            await _documentsLoad.ConfigureAwait(true);
             NewCollectionName = string.Empty;
             _notifications.ShowSuccess("Коллекция создана.");
         }
@@ -274,10 +276,10 @@ public partial class KnowledgeBaseViewModel : AssistantPremiumViewModel
 
     partial void OnSelectedCollectionChanged(KnowledgeCollectionDto? value)
     {
-        // Fire-and-forget: the setter cannot await, so exceptions are caught inside the loader and
-        // routed to the error handler. Changing selection clears documents, search hits and the
-        // answer before the new list arrives.
-        _ = LoadDocumentsForSelectionAsync();
+        // The setter cannot await, so the load is kept for callers that wait for it; exceptions are
+        // caught inside the loader and routed to the error handler. Changing selection clears
+        // documents, search hits and the answer before the new list arrives.
+        _documentsLoad = LoadDocumentsForSelectionAsync();
     }
 
     /// <summary>

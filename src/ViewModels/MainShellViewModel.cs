@@ -472,6 +472,7 @@ public partial class MainShellViewModel : ViewModelBase
             case "dictionaries":
                 await _dictionaries.LoadAsync();
                 CurrentPage = _dictionaries;
+                CurrentRoute = AppRoute.Dictionaries;
                 PageTitle = "Справочники";
                 IsGenerationPage = false;
                 OnPropertyChanged(nameof(IsShellPageVisible));
@@ -483,6 +484,7 @@ public partial class MainShellViewModel : ViewModelBase
                 await _moderationNotifications.MarkAllAsSeenAsync();
                 HasUnreadModerationReplies = false;
                 CurrentPage = _moderation;
+                CurrentRoute = AppRoute.Feedback;
                 PageTitle = "Поддержка";
                 IsGenerationPage = false;
                 OnPropertyChanged(nameof(IsShellPageVisible));
@@ -490,6 +492,7 @@ public partial class MainShellViewModel : ViewModelBase
             case "settings":
                 await _settings.InitializeAsync();
                 CurrentPage = _settings;
+                CurrentRoute = AppRoute.Settings;
                 PageTitle = "Аккаунт";
                 IsGenerationPage = false;
                 OnPropertyChanged(nameof(IsShellPageVisible));

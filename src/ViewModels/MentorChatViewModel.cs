@@ -269,7 +269,7 @@ public partial class MentorChatViewModel : AssistantPremiumViewModel
                 QuickAction = quickAction
             }).ConfigureAwait(true);
 
-            if (!response.Success)
+            if (!response.Success || response.AssistantMessage is null)
             {
                 _notifications.ShowError(AssistantTaskAnalytics.MapCommonError(response.ErrorMessage));
                 return;

@@ -195,6 +195,7 @@ public partial class PresentationWizardViewModel : AssistantPremiumViewModel
             HasSlides = false;
             Slides.Clear();
             CurrentSlideIndex = 0;
+            NotifySlideNav();
             EstimatedCost = 0;
             // These plain fields raise no change events of their own, so every derived label and
             // command gate has to be refreshed here by hand.
@@ -273,6 +274,7 @@ public partial class PresentationWizardViewModel : AssistantPremiumViewModel
             // then stays false, so the user can only go back.
             HasSlides = Slides.Count > 0;
             CurrentSlideIndex = 0;
+            NotifySlideNav();
             CurrentStep = PresentationWizardStep.Slides;
             await AssistantTaskAnalytics.TrackCompletedAsync(
                 _analytics,
@@ -485,7 +487,7 @@ public partial class PresentationWizardViewModel : AssistantPremiumViewModel
 
     /// <summary>
     /// Keeps the current slide, position label and arrow buttons in step with the index; changing
-    /// the collection alone does not refresh them.
+    /// the collection alone does not refresh them, so refilling Slides calls NotifySlideNav itself.
     /// </summary>
     partial void OnCurrentSlideIndexChanged(int value) => NotifySlideNav();
 

@@ -214,8 +214,15 @@ public partial class ResumeViewModel : AssistantPremiumViewModel
             sections.Add(new AssistantReportSection { Heading = "Сопроводительное письмо", Paragraph = CoverLetterMarkdown });
         }
 
-        await AssistantSimpleDocxExporter.ExportAsync(path, "Резюме", sections).ConfigureAwait(true);
-        _notifications.ShowSuccess("Файл сохранён.");
+        try
+        {
+            await AssistantSimpleDocxExporter.ExportAsync(path, "Резюме", sections).ConfigureAwait(true);
+            _notifications.ShowSuccess("Файл сохранён.");
+        }
+        catch (Exception ex)
+        {
+            await _errorHandler.HandleAsync(ex, "Не удалось сохранить файл").ConfigureAwait(true);
+        }
     }
 
     private void RefreshPreview()

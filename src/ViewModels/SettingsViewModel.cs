@@ -176,6 +176,9 @@ public partial class SettingsViewModel : ViewModelBase
     private async Task CheckForUpdatesAsync()
     {
         await _updates.CheckAndApplyUpdatesAsync();
+        // The prompt covers a newer version; "up to date" and a failed check are told here.
+        if (_updates.CurrentStatus is UpdateStatus.UpToDate or UpdateStatus.Error)
+            _notifications.ShowInfo(_updates.StatusMessage);
     }
 
     [RelayCommand]

@@ -16,6 +16,14 @@ public partial class BallotPurchaseWindow : Window
 
     public bool ShowSubscriptionColumn { get; private set; }
 
+    /// <summary>
+    /// The XAML compiler requires a public parameterless constructor; the app uses the one below.
+    /// </summary>
+    public BallotPurchaseWindow()
+    {
+        InitializeComponent();
+    }
+
     public BallotPurchaseWindow(
         IEnumerable<BallotPackage> ballotPackages,
         IEnumerable<SubscriptionPlanDto> subscriptionPlans,

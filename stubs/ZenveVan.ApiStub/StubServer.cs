@@ -11,6 +11,9 @@ public static partial class StubServer
             Args = args,
             ContentRootPath = AppContext.BaseDirectory
         });
+        // The stub's own file name: the tests' output folder also holds the client's appsettings.json.
+        // Command-line arguments (--urls) still win over it.
+        builder.Configuration.AddJsonFile("stubsettings.json", optional: false).AddCommandLine(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.Services.AddSingleton(new StubStore(builder.Configuration));
         builder.Services.ConfigureHttpJsonOptions(o =>
@@ -23,6 +26,7 @@ public static partial class StubServer
         MapGeneration(app);
         MapHistory(app);
         MapAssistant(app);
+        MapAssistantTools(app);
         return app;
     }
 
@@ -35,4 +39,6 @@ public static partial class StubServer
     static partial void MapHistory(WebApplication app);
 
     static partial void MapAssistant(WebApplication app);
+
+    static partial void MapAssistantTools(WebApplication app);
 }

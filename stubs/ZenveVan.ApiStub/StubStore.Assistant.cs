@@ -1,4 +1,4 @@
-// Stand-in for the product's API server (see README): assistant sessions shared by every assistant task.
+// Stand-in for the product's API server (see README): assistant sessions and the paid run shared by every assistant task.
 namespace ZenveVan.ApiStub;
 
 public sealed class StubAssistantSession
@@ -19,14 +19,31 @@ public sealed partial class StubStore
 {
     public List<StubAssistantSession> AssistantSessions { get; } = [];
 
-    /// <summary>Stores a finished run as a session of the user; call under <see cref="Gate"/>.</summary>
-    public StubAssistantSession RecordSession(StubUser user, string taskType, string title, object? result, string sourceText = "")
+    /// <summary>Cost of an assistant task in баллы: a base price plus one балл per 2000 characters of input.</summary>
+    public static int EstimateBallots(int baseCost, int textChars) => baseCost + Math.Max(0, textChars) / 2000;
+
+    /// <summary>
+    /// The paid run every assistant task shares: checks the subscription rule, charges the cost
+    /// (refusing with insufficient_balance), composes the result, counts usage and stores the run
+    /// as a session. Answers the client's AssistantTaskResult shape; business refusals are 200s.
+    /// </summary>
+    public IResult RunPaid(StubUser user, string taskType, string title, int cost, string sourceText, Func<object> compose)
     {
-        var session = new StubAssistantSession
+        lock (Gate)
         {
-            UserId = user.Id, TaskType = taskType, Title = title, Result = result, SourceText = sourceText
-        };
-        AssistantSessions.Add(session);
-        return session;
+            var refusal = AssistantAccessError(user, taskType);
+            if (refusal is null && !TryCharge(user, cost, title))
+                refusal = "insufficient_balance";
+            if (refusal is not null)
+                return Results.Ok(new { success = false, errorMessage = refusal });
+            var result = compose();
+            user.Usage[FeatureKey(taskType)] = user.Usage.GetValueOrDefault(FeatureKey(taskType)) + 1;
+            var session = new StubAssistantSession
+            {
+                UserId = user.Id, TaskType = taskType, Title = title, Result = result, SourceText = sourceText
+            };
+            AssistantSessions.Add(session);
+            return Results.Ok(new { success = true, result, sessionId = session.Id, chargedBallots = cost });
+        }
     }
 }

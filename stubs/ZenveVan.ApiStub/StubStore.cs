@@ -14,6 +14,13 @@ public sealed class StubUser
     public bool DeletionRequested { get; set; }
     public int Balance { get; set; }
     public List<StubTransaction> Transactions { get; } = [];
+    /// <summary>The paid plan, null until a plan's payment is marked paid.</summary>
+    public string? PlanId { get; set; }
+    public DateTime? PlanPeriodStart { get; set; }
+    public DateTime? PlanPeriodEnd { get; set; }
+    public bool CancelAtPeriodEnd { get; set; }
+    /// <summary>Assistant runs in the current period per feature key ("DocumentAnalysis", "Practice", …).</summary>
+    public Dictionary<string, int> Usage { get; } = new(StringComparer.OrdinalIgnoreCase);
 }
 
 public sealed record StubTransaction(Guid Id, int Amount, string Type, string Description, DateTime CreatedAt);

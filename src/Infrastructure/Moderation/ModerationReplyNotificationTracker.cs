@@ -13,6 +13,7 @@ public sealed class ModerationReplyNotificationTracker : IModerationReplyNotific
     }
 
     private readonly JsonFileStore<Seen> _file = new("moderation-seen.json");
+    private readonly object _gate = new();
     private DateTime? _seenUntil;
     private DateTime _latestReply;
     private int _unreadCount;
@@ -25,15 +26,28 @@ public sealed class ModerationReplyNotificationTracker : IModerationReplyNotific
     public async Task<int> UpdateAsync(UserFeedbackResponse feedback)
     {
         _seenUntil ??= (await _file.ReadAsync().ConfigureAwait(false))?.SeenUntil ?? DateTime.MinValue;
-        var replies = feedback.Messages.Where(m => !string.IsNullOrWhiteSpace(m.ModeratorReply) && m.RepliedAt is not null).ToList();
-        _latestReply = replies.Select(m => m.RepliedAt!.Value).DefaultIfEmpty(_latestReply).Max();
-        SetCount(replies.Count(m => m.RepliedAt > _seenUntil));
+        NoteReplies(feedback);
+        SetCount(Replies(feedback).Count(m => m.RepliedAt > _seenUntil));
         return _unreadCount;
     }
 
+    /// <summary>
+    /// Remembers the newest reply any caller fetched, so that opening the support page marks as seen
+    /// the replies it showed, also those the worker has not polled yet.
+    /// </summary>
+    public void NoteReplies(UserFeedbackResponse feedback)
+    {
+        lock (_gate)
+            _latestReply = Replies(feedback).Select(m => m.RepliedAt!.Value).DefaultIfEmpty(_latestReply).Max();
+    }
+
+    private static IEnumerable<UserFeedbackMessageDto> Replies(UserFeedbackResponse feedback) =>
+        feedback.Messages.Where(m => !string.IsNullOrWhiteSpace(m.ModeratorReply) && m.RepliedAt is not null);
+
     public async Task MarkAllAsSeenAsync()
     {
-        _seenUntil = _latestReply > (_seenUntil ?? DateTime.MinValue) ? _latestReply : _seenUntil;
+        lock (_gate)
+            _seenUntil = _latestReply > (_seenUntil ?? DateTime.MinValue) ? _latestReply : _seenUntil;
         await _file.WriteAsync(new Seen { SeenUntil = _seenUntil ?? DateTime.MinValue }).ConfigureAwait(false);
         SetCount(0);
     }

@@ -26,7 +26,7 @@ public sealed class SuggestionSyncService(
         {
             foreach (var t in (await store.GetLocalTeachersAsync().ConfigureAwait(false)).Where(e => e.UploadStatus == LocalUploadStatus.Pending))
             {
-                if (await TrySendAsync("Teacher", t.FullName, $"{t.Position}; {t.Faculty}; {t.University}").ConfigureAwait(false))
+                if (await TrySendAsync(new("Teacher", t.FullName, fingerprint.GetFingerprint(), t.Position, t.Faculty, t.University)).ConfigureAwait(false))
                 {
                     t.UploadStatus = LocalUploadStatus.Uploaded;
                     await store.UpdateLocalTeacherAsync(t).ConfigureAwait(false);
@@ -34,7 +34,7 @@ public sealed class SuggestionSyncService(
             }
             foreach (var w in (await store.GetLocalWorkTypesAsync().ConfigureAwait(false)).Where(e => e.UploadStatus == LocalUploadStatus.Pending))
             {
-                if (await TrySendAsync("WorkType", w.Name, w.Structure).ConfigureAwait(false))
+                if (await TrySendAsync(new("WorkType", w.Name, fingerprint.GetFingerprint(), Structure: w.Structure)).ConfigureAwait(false))
                 {
                     w.UploadStatus = LocalUploadStatus.Uploaded;
                     await store.UpdateLocalWorkTypeAsync(w).ConfigureAwait(false);
@@ -47,12 +47,11 @@ public sealed class SuggestionSyncService(
         }
     }
 
-    private async Task<bool> TrySendAsync(string kind, string title, string details)
+    private async Task<bool> TrySendAsync(SuggestionSubmitClient.SuggestionRequest request)
     {
         try
         {
-            await client.SubmitSuggestionAsync(new SuggestionSubmitClient.SuggestionRequest(kind, title, details, fingerprint.GetFingerprint()))
-                .ConfigureAwait(false);
+            await client.SubmitSuggestionAsync(request).ConfigureAwait(false);
             return true;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
