@@ -59,7 +59,7 @@ public sealed class MacSubscriptionUiService : ISubscriptionUiService
     public async Task<bool> PurchasePlanAsync(string planId, CancellationToken cancellationToken = default)
     {
         if (_state.Plans.Count == 0)
-            await _state.SyncAfterLoginAsync(cancellationToken).ConfigureAwait(false);
+            await _state.SyncAfterLoginAsync(cancellationToken).ConfigureAwait(true);
 
         var plan = _state.Plans.FirstOrDefault(p => string.Equals(p.PlanId, planId, StringComparison.OrdinalIgnoreCase));
         if (plan == null)
@@ -68,12 +68,12 @@ public sealed class MacSubscriptionUiService : ISubscriptionUiService
             return false;
         }
 
-        return await PurchasePlanAsync(plan, cancellationToken).ConfigureAwait(false);
+        return await PurchasePlanAsync(plan, cancellationToken).ConfigureAwait(true);
     }
 
     public async Task<bool> PurchasePlanAsync(SubscriptionPlanDto plan, CancellationToken cancellationToken = default)
     {
-        if (!await EnsureLegalConsentBeforePaymentAsync(cancellationToken).ConfigureAwait(false))
+        if (!await EnsureLegalConsentBeforePaymentAsync(cancellationToken).ConfigureAwait(true))
             return false;
 
         using var _ = _networkState.BeginBusy();
@@ -86,10 +86,10 @@ public sealed class MacSubscriptionUiService : ISubscriptionUiService
                 ["plan_id"] = plan.PlanId,
                 ["amount_rub"] = plan.PriceRub.ToString("0", System.Globalization.CultureInfo.InvariantCulture),
                 ["client"] = "avalonia",
-            }, default).ConfigureAwait(false);
+            }, default).ConfigureAwait(true);
 
             var purchase = await _subscriptionClient.PurchaseAsync(plan.PlanId, Guid.NewGuid().ToString("N"), cancellationToken)
-                .ConfigureAwait(false);
+                .ConfigureAwait(true);
 
             if (!purchase.Success || string.IsNullOrEmpty(purchase.PaymentUrl))
             {
@@ -102,7 +102,7 @@ public sealed class MacSubscriptionUiService : ISubscriptionUiService
             loopback.StartListening();
             _safeLauncher.OpenUrl(purchase.PaymentUrl);
 
-            var query = await loopback.WaitForCallbackAsync(TimeSpan.FromMinutes(10), cancellationToken).ConfigureAwait(false);
+            var query = await loopback.WaitForCallbackAsync(TimeSpan.FromMinutes(10), cancellationToken).ConfigureAwait(true);
             if (query.TryGetValue("error", out var oauthError)
                 && !string.IsNullOrEmpty(oauthError))
             {
@@ -115,13 +115,13 @@ public sealed class MacSubscriptionUiService : ISubscriptionUiService
             {
                 for (var i = 0; i < 30; i++)
                 {
-                    await Task.Delay(2000, cancellationToken).ConfigureAwait(false);
+                    await Task.Delay(2000, cancellationToken).ConfigureAwait(true);
                     var statusResponse = await ApiClient.GetAsync($"/api/payment/status/{Uri.EscapeDataString(paymentId)}", cancellationToken)
-                        .ConfigureAwait(false);
+                        .ConfigureAwait(true);
                     if (statusResponse.IsSuccessStatusCode)
                     {
                         var status = await statusResponse.Content.ReadFromJsonAsync<JsonStatus>(JsonOptions, cancellationToken)
-                            .ConfigureAwait(false);
+                            .ConfigureAwait(true);
                         if (IsSucceededStatus(status?.status))
                         {
                             paymentSucceeded = true;
@@ -134,7 +134,7 @@ public sealed class MacSubscriptionUiService : ISubscriptionUiService
                 }
             }
 
-            await _state.RefreshAsync(cancellationToken).ConfigureAwait(false);
+            await _state.RefreshAsync(cancellationToken).ConfigureAwait(true);
 
             if (paymentSucceeded)
             {
@@ -142,7 +142,7 @@ public sealed class MacSubscriptionUiService : ISubscriptionUiService
                 {
                     ["plan_id"] = plan.PlanId,
                     ["client"] = "avalonia",
-                }, default).ConfigureAwait(false);
+                }, default).ConfigureAwait(true);
                 _notifications.ShowInfo("Подписка успешно подключена.");
             }
             else
@@ -164,13 +164,13 @@ public sealed class MacSubscriptionUiService : ISubscriptionUiService
         CancellationToken cancellationToken = default)
     {
         if (_state.Plans.Count == 0)
-            await _state.SyncAfterLoginAsync(cancellationToken).ConfigureAwait(false);
+            await _state.SyncAfterLoginAsync(cancellationToken).ConfigureAwait(true);
 
         await _analytics.TrackAsync("subscription_viewed", new Dictionary<string, string>
         {
             ["client"] = "avalonia",
             ["source"] = "assistant_gate",
-        }, default).ConfigureAwait(false);
+        }, default).ConfigureAwait(true);
 
         SubscriptionPlanDto? selected = null;
         var owner = (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
@@ -193,7 +193,7 @@ public sealed class MacSubscriptionUiService : ISubscriptionUiService
                 selected = preferred;
         }
 
-        return await PurchasePlanAsync(selected, cancellationToken).ConfigureAwait(false);
+        return await PurchasePlanAsync(selected, cancellationToken).ConfigureAwait(true);
     }
 
     public Task<bool> EnsureLegalConsentBeforePaymentAsync(CancellationToken cancellationToken = default)

@@ -88,6 +88,12 @@ public sealed class MacThemeService : IDisposable
     {
         if (Avalonia.Application.Current == null)
             return;
+        // StartAsync resumes and the Auto timer fires off the UI thread; the theme is set on it.
+        if (!Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
+        {
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => Apply(variant));
+            return;
+        }
 
         Avalonia.Application.Current.RequestedThemeVariant = variant;
         ThemeChanged?.Invoke(this, EventArgs.Empty);

@@ -1,3 +1,5 @@
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.Input;
 using ZENVEVAN.Core.Interfaces;
 using System.Threading.Tasks;
 
@@ -16,6 +18,25 @@ public abstract class AssistantPremiumViewModel : ViewModelBase
         // Each derived screen passes its own feature key; all gate state is delegated to this
         // presenter.
         Subscription = new SubscriptionGatePresenter(featureKey, subscriptionAccess, subscriptionUi);
+        // The page's Can* properties and commands read the gate, so a gate change (e.g. after
+        // subscribing) re-queries them; the access service may report it off the UI thread.
+        Subscription.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName != nameof(SubscriptionGatePresenter.ShowRunButton))
+                return;
+            if (!Dispatcher.UIThread.CheckAccess())
+                Dispatcher.UIThread.Post(NotifyGateDependents);
+            else
+                NotifyGateDependents();
+        };
+    }
+
+    private void NotifyGateDependents()
+    {
+        OnPropertyChanged(string.Empty);
+        foreach (var property in GetType().GetProperties())
+            if (typeof(IRelayCommand).IsAssignableFrom(property.PropertyType))
+                (property.GetValue(this) as IRelayCommand)?.NotifyCanExecuteChanged();
     }
 
     public SubscriptionGatePresenter Subscription { get; }
@@ -43,8 +64,7 @@ public abstract class AssistantPremiumViewModel : ViewModelBase
     protected Task RefreshSubscriptionAccessAsync() => Subscription.RefreshAsync();
 
     /// <summary>
-    /// Only asks the presenter to refresh; the forwarding properties here raise no change
-    /// notifications themselves.
+    /// Only asks the presenter to refresh; the page's properties are raised by the gate handler.
     /// </summary>
     protected void NotifyPremiumProperties() => Subscription.Refresh();
 }

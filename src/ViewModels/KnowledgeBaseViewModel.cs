@@ -89,14 +89,15 @@ public partial class KnowledgeBaseViewModel : AssistantPremiumViewModel
         try
         {
             var list = await _knowledge.GetCollectionsAsync().ConfigureAwait(true);
+            var selectedId = SelectedCollection?.Id;
             Collections.Clear();
             foreach (var item in list)
                 Collections.Add(item);
 
-            // Keep an existing selection across reloads; only pick the first collection when
-            // nothing is selected yet. Setting it triggers the document load.
-            if (SelectedCollection is null && Collections.Count > 0)
-                SelectedCollection = Collections[0];
+            // Keep an existing selection across reloads (found again by id, since clearing the
+            // bound list resets it); only pick the first collection when nothing was selected.
+            // Setting it triggers the document load.
+            SelectedCollection = Collections.FirstOrDefault(c => c.Id == selectedId) ?? Collections.FirstOrDefault();
         }
         catch (Exception ex)
         {

@@ -117,6 +117,10 @@ public static partial class StubStudyTools
     private const int MinTextChars = 500;
     private const int MaxTextChars = 100_000;
     private const int WordsPerMinute = 130;
+    private static readonly HashSet<string> StandardSections = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "Введение", "Заключение", "Содержание", "Оглавление", "Список источников", "Список литературы"
+    };
 
     public static IResult Refuse(string code) => Results.Ok(new { success = false, errorMessage = code });
 
@@ -224,9 +228,10 @@ public static partial class StubStudyTools
             answers.Add(doc.Sentences.FirstOrDefault() ?? discipline);
         }
 
-        var work = string.IsNullOrWhiteSpace(req.WorkType) ? "работу" : req.WorkType.Trim().ToLowerInvariant();
-        var topic = doc.Headings.FirstOrDefault() ?? source;
-        var opening = $"Уважаемые члены комиссии! Представляю {work} «{topic}»{(discipline is null ? "" : $" по дисциплине «{discipline}»")}.";
+        var work = string.IsNullOrWhiteSpace(req.WorkType) ? "работа" : req.WorkType.Trim().ToLowerInvariant();
+        var topic = req.GenerationHistoryId is not null ? source
+            : doc.Headings.FirstOrDefault(h => !StandardSections.Contains(h)) ?? Path.GetFileNameWithoutExtension(source);
+        var opening = $"Уважаемые члены комиссии! Вашему вниманию представляется {work} «{topic}»{(discipline is null ? "" : $" по дисциплине «{discipline}»")}.";
         const string closing = "Спасибо за внимание! Готов ответить на ваши вопросы.";
         var structure = doc.Headings.Count > 0 ? $" Работа состоит из разделов: {string.Join(", ", doc.Headings.Select(h => $"«{h}»"))}." : "";
         var concepts = doc.Terms.Count > 0 ? $" Ключевые понятия работы: {string.Join(", ", doc.Terms.Take(5).Select(t => t.Term))}." : "";

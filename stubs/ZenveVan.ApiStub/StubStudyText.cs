@@ -129,7 +129,7 @@ public sealed partial class StubStudyText
 
     private static bool IsHeading(string line) =>
         line.Length is >= 3 and <= 90 && WordCount(line) <= 12 && char.IsLetterOrDigit(line[0])
-        && !".,;!?»)".Contains(line[^1]) && WordPattern().IsMatch(line);
+        && !".,;!?".Contains(line[^1]) && WordPattern().IsMatch(line);
 
     private static string Squash(string line) => Whitespace().Replace(line, " ");
 

@@ -49,15 +49,20 @@ public class AssistantTests
 
     private static int Words(string text) => Regex.Matches(text, @"\p{L}+").Count;
 
-    /// <summary>A signed-in user whose Student+ plan (400 bonus баллы) is paid through the stub-only hook.</summary>
-    private static async Task<ClientHost> PaidUserAsync()
+    /// <summary>Buys the Student+ plan (400 bonus баллы) and marks it paid through the stub-only hook.</summary>
+    private static async Task PayPlanAsync(ClientHost host)
     {
-        var host = await ClientHost.StartAsync();
-        await host.SignInNewUserAsync();
         var purchase = await host.Get<ISubscriptionClient>().PurchaseAsync("student_plus", Guid.NewGuid().ToString("N"), default);
         using var http = new HttpClient { BaseAddress = new Uri(host.ApiUrl) };
         (await http.PostAsync($"/stub/payments/{purchase.InternalPaymentId}/paid", null)).EnsureSuccessStatusCode();
         await host.Get<ISubscriptionStateService>().RefreshAsync();
+    }
+
+    private static async Task<ClientHost> PaidUserAsync()
+    {
+        var host = await ClientHost.StartAsync();
+        await host.SignInNewUserAsync();
+        await PayPlanAsync(host);
         return host;
     }
 
@@ -78,10 +83,11 @@ public class AssistantTests
         using var host = await PaidUserAsync();
         var shell = host.Get<MainShellViewModel>();
         var da = host.Get<DocumentAnalysisViewModel>();
-        host.Dialogs.OpenAnswers.Enqueue([WriteDocx(Paper("Нейросети в медицине", "нейросеть"))]);
+        var paper = Paper("Нейросети в медицине", "нейросеть").ReplaceLineEndings("\n").Trim();
+        host.Dialogs.OpenAnswers.Enqueue([WriteDocx(paper)]);
         await da.BrowseFileCommand.ExecuteAsync(null);
-        Assert.StartsWith("Введение", da.PreviewText);
-        Assert.Matches(@"^3.?\d{3} символов$", da.CharCountLabel);
+        Assert.Equal(paper[..2000], da.PreviewText);
+        Assert.Equal($"{paper.Length:N0} символов", da.CharCountLabel);
 
         await da.EstimateCommand.ExecuteAsync(null);
         Assert.Matches(@"^\d+ баллов$", da.EstimatedCostLabel);
@@ -129,10 +135,16 @@ public class AssistantTests
         var txt = TempFile("diplom.txt");
         File.WriteAllText(txt, Paper("Блокчейн в логистике", "блокчейн"));
         host.Dialogs.OpenAnswers.Enqueue([txt]);
+        // What the page's bindings hear: the Estimate button re-queried, the cost label raised.
+        var estimateRequeried = false;
+        dp.EstimateCommand.CanExecuteChanged += (_, _) => estimateRequeried = true;
+        var raised = new List<string?>();
+        dp.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
         await dp.BrowseFileCommand.ExecuteAsync(null);
-        Assert.True(dp.EstimateCommand.CanExecute(null));
+        Assert.True(estimateRequeried && dp.EstimateCommand.CanExecute(null));
         await dp.EstimateCommand.ExecuteAsync(null);
         Assert.Matches(@"^\d+ баллов$", dp.EstimatedCostLabel);
+        Assert.Contains(nameof(dp.EstimatedCostLabel), raised);
 
         dp.Discipline = "Информационные системы";
         await dp.PrepareCommand.ExecuteAsync(null);
@@ -207,12 +219,23 @@ public class AssistantTests
         }
     }
 
-    [Fact]
-    public async Task Resume_PreviewFollowsForm_GenerateWithCoverLetter_ExportDocx_SessionsListOpenDelete()
+    [AvaloniaFact]
+    public async Task Resume_PreviewFollowsForm_SubscribeThenGenerateWithCoverLetter_ExportDocx_SessionsListOpenDelete()
     {
-        using var host = await PaidUserAsync();
+        using var host = await ClientHost.StartAsync();
+        await host.SignInNewUserAsync();
+        await host.Get<ISubscriptionStateService>().RefreshAsync();
         var rs = host.Get<ResumeViewModel>();
         await rs.InitializeFromSettingsAsync();
+        await rs.Subscription.RefreshAsync();
+        Assert.False(rs.GenerateCommand.CanExecute(null));
+        // Subscribing while the page is open re-enables its Generate button.
+        var generateRequeried = false;
+        rs.GenerateCommand.CanExecuteChanged += (_, _) => generateRequeried = true;
+        await PayPlanAsync(host);
+        await rs.Subscription.RefreshAsync();
+        Assert.True(generateRequeried && rs.GenerateCommand.CanExecute(null));
+
         rs.FullName = "Орлов Дмитрий";
         rs.TargetRole = "Аналитик данных";
         rs.Skills = "SQL, Python, Power BI";
@@ -232,13 +255,17 @@ public class AssistantTests
 
         var docx = TempFile("resume.docx");
         host.Dialogs.SaveAnswers.Enqueue(docx);
+        host.Dialogs.SaveAnswers.Enqueue(Path.Combine(docx, "no-such-folder", "resume.docx"));
         await rs.ExportDocxCommand.ExecuteAsync(null);
         Assert.Contains("Сопроводительное письмо", DocxText(docx));
+        await rs.ExportDocxCommand.ExecuteAsync(null);
+        Assert.StartsWith("Не удалось сохранить файл: ", host.MessageBox.Shown[^1]);
 
         // Assistant sessions: both runs in the History hub's assistant tab, newest first; open; delete.
         var hub = host.Get<HistoryHubViewModel>();
         var history = hub.AssistantHistory;
-        await history.RefreshCommand.ExecuteAsync(null);
+        hub.SelectTabCommand.Execute("Assistant");
+        await WaitForAsync(() => history.Sessions.Count > 0 ? history : null);
         Assert.Equal(["Резюме: Орлов Дмитрий", "Резюме: Орлов Дмитрий"], history.Sessions.Select(s => s.Title));
         AppRoute? opened = null;
         host.Get<AssistantNavigationState>().NavigateRequested += r => opened = r;

@@ -1,8 +1,10 @@
 using System.Net.Http;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using DocumentFormat.OpenXml.Packaging;
 using Xunit;
 using ZenveVan.Mac.ViewModels;
+using ZenveVan.Mac.Views;
 using ZENVEVAN.Core.DTO.Assistant;
 using ZENVEVAN.Core.DTO.Knowledge;
 using ZENVEVAN.Core.Interfaces;
@@ -99,9 +101,12 @@ public class AssistantToolsTests
         await vm.BrowseFileCommand.ExecuteAsync(null);
         vm.Theme = "Жизнь растений";
         vm.SlideCount = 4;
+        var raised = new List<string?>();
+        vm.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
 
         await vm.GenerateCommand.ExecuteAsync(null);
         Assert.True(vm.IsSlidesStep);
+        Assert.Contains(nameof(vm.CurrentSlide), raised); // the page shows the first slide, not a blank one
         Assert.Equal("1 / 4", vm.SlidePositionLabel);
         var titles = new List<string> { vm.CurrentSlide!.Title };
         while (vm.NextSlideCommand.CanExecute(null))
@@ -130,6 +135,7 @@ public class AssistantToolsTests
     {
         using var host = await StartSubscribedAsync();
         var vm = host.Get<KnowledgeBaseViewModel>();
+        new Window { Content = new KnowledgeBaseView { DataContext = vm } }.Show();
         await vm.InitializeAsync();
         vm.NewCollectionName = "   ";
         Assert.False(vm.CreateCollectionCommand.CanExecute(null));
@@ -164,6 +170,12 @@ public class AssistantToolsTests
         var reopened = host.Get<KnowledgeBaseViewModel>();
         await reopened.InitializeAsync();
         Assert.Equal(2, Assert.Single(reopened.Collections).DocumentCount);
+
+        // Refreshing the list keeps the chosen collection (the bound list box resets it on clear).
+        vm.NewCollectionName = "Химия";
+        await vm.CreateCollectionCommand.ExecuteAsync(null);
+        await vm.LoadCollectionsCommand.ExecuteAsync(null);
+        Assert.Equal("Химия", vm.SelectedCollection?.Name);
     }
 
     [AvaloniaFact]

@@ -6,11 +6,13 @@ using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Styling;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Xunit;
 using ZenveVan.ApiStub;
 using ZenveVan.Mac.Services;
 using ZenveVan.Mac.ViewModels;
 using ZenveVan.Mac.Views;
+using ZENVEVAN.Core.DTO.Subscriptions;
 using ZENVEVAN.Core.Interfaces;
 using ZENVEVAN.Infrastructure.Services;
 
@@ -66,18 +68,25 @@ public sealed class BillingTests
         Assert.Equal(100, ballot.Balance);
     }
 
-    [AvaloniaFact] // buy a plan: unpaid stays inactive, paid becomes active with its bonus
+    [AvaloniaFact] // buy a plan from the purchase window of the account page: unpaid stays inactive, paid becomes active
     public async Task Plan_purchase_activates_the_plan_only_when_paid()
     {
         using var host = await ClientHost.StartAsync();
         await host.SignInNewUserAsync();
         var browser = new Browser(host);
         using var consent = new ConsentAnswers(true);
-        var state = host.Get<ISubscriptionStateService>();
-        await state.SyncAfterLoginAsync();
-        var plan = state.Plans.Single(p => p.PlanId == "student");
-        var purchase = host.Get<ISubscriptionUiService>();
+        var windows = new List<BallotPurchaseWindow>();
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<BallotPurchaseWindow>((w, _) => windows.Add(w));
+        var settings = host.Get<SettingsViewModel>();
+        using var page = Show(settings);
+        await settings.Subscription.OpenSubscriptionPurchaseCommand.ExecuteAsync(null);
+        var plan = (SubscriptionPlanDto)Assert.Single(windows).GetVisualDescendants().OfType<Button>()
+            .Select(b => b.Tag).OfType<SubscriptionPlanDto>().First(p => p.PlanId == "student");
+        windows[0].Close();
 
+        // What the window's "Подключить" runs for the chosen plan.
+        var purchase = host.Get<ISubscriptionUiService>();
+        var state = host.Get<ISubscriptionStateService>();
         Assert.True(await purchase.PurchasePlanAsync(plan));
         Assert.Equal("Оплата принята. Подписка активируется после подтверждения платёжной системой.", host.MessageBox.Shown[^1]);
         Assert.False(state.Current.IsActive);
@@ -85,8 +94,8 @@ public sealed class BillingTests
         browser.PayFirst = true;
         Assert.True(await purchase.PurchasePlanAsync(plan));
         Assert.Equal("Подписка успешно подключена.", host.MessageBox.Shown[^1]);
-        Assert.Equal((true, "Student"), (state.Current.IsActive, state.Current.DisplayName));
-        Assert.Equal(2, browser.Pages.Count);
+        Assert.Equal((true, "Student"), (state.Current.IsActive, settings.Subscription.PlanDisplayName));
+        Assert.Equal((2, 1), (browser.Pages.Count, consent.Shown));
     }
 
     [AvaloniaFact] // subscription section of the account page; cancel ends at the period's end

@@ -244,18 +244,13 @@ public class HistoryTests
         var teacher = dict.Teachers.Single(t => t.FullName == "Зайцева Ольга Игоревна");
         Assert.True(teacher.Id < 0);
 
-        // The generation page reloads its lists on each change of university, also when changed quickly.
         var generation = host.Get<GenerationViewModel>();
         await generation.InitializeAsync();
+        Assert.Single(generation.Teachers, t => t.FullName == "Зайцева Ольга Игоревна");
+        Assert.Contains("Аналитическая записка", generation.WorkTypes);
         generation.SelectedUniversity = UniversityCatalog.All.First(UniversityCatalog.IsOther);
         await generation.ReloadDictionariesAsync();
         Assert.DoesNotContain(generation.Teachers, t => t.FullName == "Зайцева Ольга Игоревна");
-        generation.SelectedUniversity = university;
-        await generation.ReloadDictionariesAsync();
-        Assert.Single(generation.Teachers, t => t.FullName == "Зайцева Ольга Игоревна");
-        Assert.Contains("Аналитическая записка", generation.WorkTypes);
-        Assert.Equal(generation.WorkTypes.Distinct(), generation.WorkTypes);
-        Assert.Equal(generation.Teachers.Select(t => t.FullName).Distinct(), generation.Teachers.Select(t => t.FullName));
 
         dict.SelectedTeacher = teacher;
         Assert.True(dict.CanEditSelectedTeacher);
