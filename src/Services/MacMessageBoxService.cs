@@ -3,6 +3,7 @@ using ZENVEVAN.Core.Interfaces;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Layout;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 
 namespace ZenveVan.Mac.Services;
@@ -54,6 +55,13 @@ public sealed class MacMessageBoxService : IMessageBoxService
     /// </summary>
     private static async Task ShowSimpleAsync(string message, string title)
     {
+        // Callers may be on a pool thread (background update check, services after ConfigureAwait(false)).
+        if (!Dispatcher.UIThread.CheckAccess())
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => ShowSimpleAsync(message, title));
+            return;
+        }
+
         var tcs = new TaskCompletionSource();
         var window = new Window
         {
@@ -82,6 +90,9 @@ public sealed class MacMessageBoxService : IMessageBoxService
     /// </summary>
     private static async Task<bool> ShowYesNoAsync(string message, string title)
     {
+        if (!Dispatcher.UIThread.CheckAccess())
+            return await Dispatcher.UIThread.InvokeAsync(() => ShowYesNoAsync(message, title));
+
         var tcs = new TaskCompletionSource<bool>();
         var window = new Window
         {
