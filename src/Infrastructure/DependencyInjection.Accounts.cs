@@ -16,8 +16,10 @@ public static partial class DependencyInjection
         services.AddSingleton<ILegalConsentService, LegalConsentService>();
         services.AddSingleton<ILegalDocumentBrowser, LegalDocumentBrowser>();
         services.AddSingleton<IAssistantFeatureSyncService, AssistantFeatureSyncService>();
-        services.AddSingleton<IOnboardingService, OnboardingService>();
-        services.AddSingleton<ICampaignChoiceService, CampaignChoiceService>();
+        services.AddSingleton<IOnboardingService>(sp =>
+            new ShownOnceFlag(sp.GetRequiredService<ISettingsPersistence>(), "Onboarding:Completed"));
+        services.AddSingleton<ICampaignChoiceService>(sp =>
+            new ShownOnceFlag(sp.GetRequiredService<ISettingsPersistence>(), "CampaignChoice:Completed"));
         services.AddSingleton<InAppToastService>();
         services.AddSingleton<IInAppToastService>(sp => sp.GetRequiredService<InAppToastService>());
         services.AddSingleton<ClientSessionNotifications>();

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -86,6 +85,4 @@ public sealed class ApiClient(IHttpClientFactory factory)
     /// <summary>The server's own text for a failed call, without the status prefix.</summary>
     public static string UserMessage(HttpRequestException ex) =>
         ex.Message.Contains(": ") ? ex.Message[(ex.Message.IndexOf(": ", StringComparison.Ordinal) + 2)..] : ex.Message;
-
-    public static bool IsStatus(HttpRequestException ex, HttpStatusCode code) => ex.StatusCode == code;
 }
