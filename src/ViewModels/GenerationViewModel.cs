@@ -380,10 +380,22 @@ public partial class GenerationViewModel : ViewModelBase
         // Everything is fetched before the lists are rebuilt, so overlapping reloads (a university
         // change while one runs) leave no duplicate rows; a reload for a university that is no
         // longer selected is dropped.
+        // An unreachable server leaves the lists as they were instead of failing the page (and,
+        // at startup, the whole shell).
         var university = SelectedUniversity;
-        var items = await _teacherRepo.GetAllAsync(university);
+        IReadOnlyList<Teacher> items;
+        IReadOnlyList<string> workTypes;
+        try
+        {
+            items = await _teacherRepo.GetAllAsync(university);
+            workTypes = await _requirementsService.GetAvailableTypesAsync();
+        }
+        catch (HttpRequestException ex)
+        {
+            _logger.LogWarning(ex, "Dictionaries unavailable");
+            return;
+        }
         var local = await _localDict.GetLocalTeachersAsync();
-        var workTypes = await _requirementsService.GetAvailableTypesAsync();
         var localWorkTypes = await _localDict.GetLocalWorkTypesAsync();
         if (university != SelectedUniversity)
             return;

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using ZENVEVAN.Core;
 using ZENVEVAN.Core.Interfaces;
+using ZENVEVAN.Core.Models;
 using ZENVEVAN.Core.Models.Assistant;
 using ZENVEVAN.Core.Navigation;
 using ZENVEVAN.Core.Options;
@@ -85,7 +86,18 @@ public partial class HomeViewModel : ViewModelBase
 
             // ConfigureAwait(true) keeps the continuation on the UI thread, which the observable
             // collection updates below require.
-            var history = await _history.GetAllAsync().ConfigureAwait(true);
+            List<GenerationHistoryEntry> history;
+            try
+            {
+                history = await _history.GetAllAsync().ConfigureAwait(true);
+            }
+            catch (HttpRequestException ex)
+            {
+                // An unavailable history leaves the recent list to the assistant sessions instead of
+                // failing the home page and, at startup, the whole shell.
+                Log.Debug(ex, "Home: history unavailable");
+                history = [];
+            }
             // At most three history entries, newest first; the assistant sessions below may add
             // three more.
             foreach (var entry in history.OrderByDescending(g => g.Timestamp).Take(3))

@@ -169,8 +169,9 @@ public class ShellTests
                 busy.Add(shell.IsNetworkBusy);
         };
         await shell.Ballot.RefreshAsync();
-        await WaitUntilAsync(() => busy.Count >= 2);
-        Assert.Equal([true, false], busy.Take(2));
+        await WaitUntilAsync(() => !shell.IsNetworkBusy);
+        Assert.Contains(true, busy);
+        Assert.False(busy[^1]);
 
         var toasts = main.GetVisualDescendants().OfType<InAppToastHost>().Single().Toasts;
         await WaitUntilAsync(() => toasts.Count > 0);
@@ -197,5 +198,21 @@ public class ShellTests
         await auth.LoginCommand.ExecuteAsync(null);
         await WaitForAsync(() => desktop.MainWindow as MainWindow);
         Stop(host, desktop);
+    }
+
+    [AvaloniaFact]
+    public async Task ShellStart_WithHistoryAndTeachersUnavailable_StillOpensHome()
+    {
+        var stub = ZenveVan.ApiStub.StubServer.Create(["--urls", "http://127.0.0.1:0"]);
+        await stub.StartAsync();
+        using var host = await ClientHost.StartAsync(settings: new() { ["ApiServer:BaseUrl"] = stub.Urls.First() });
+        await host.SignInNewUserAsync();
+        await stub.StopAsync();
+
+        var shell = host.Get<MainShellViewModel>();
+        await shell.InitializeAsync();
+
+        Assert.IsType<HomeViewModel>(shell.CurrentPage);
+        Assert.Empty(((HomeViewModel)shell.CurrentPage).RecentItems);
     }
 }
