@@ -74,13 +74,12 @@ public sealed class MacDialogService : IDialogService
         var types = new List<FilePickerFileType>();
 
         // Takes label and pattern pairs; an odd trailing label with no patterns is ignored.
-        // Example: "PDF|*.pdf;*.docx" gives type PDF with patterns ".pdf" and ".docx".
+        // Example: "PDF|*.pdf;*.docx" gives type PDF with patterns "*.pdf" and "*.docx".
         for (var i = 0; i + 1 < parts.Length; i += 2)
         {
             var label = parts[i];
-            // The leading asterisks are stripped, so "*.pdf" becomes ".pdf".
+            // The patterns stay globs as written ("*.pdf"); a bare ".pdf" would match no file name.
             var patterns = parts[i + 1].Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                .Select(p => p.TrimStart('*'))
                 .ToList();
             types.Add(new FilePickerFileType(label) { Patterns = patterns });
         }

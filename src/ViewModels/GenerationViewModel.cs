@@ -400,6 +400,10 @@ public partial class GenerationViewModel : ViewModelBase
         if (university != SelectedUniversity)
             return;
 
+        // The bound combo boxes drop their selection when their lists are cleared, so both
+        // choices are taken now and put back below.
+        var workType = SelectedWorkType;
+        var teacherName = SelectedTeacher?.FullName;
         Teachers.Clear();
         foreach (var t in items)
             Teachers.Add(t);
@@ -426,10 +430,11 @@ public partial class GenerationViewModel : ViewModelBase
 
         // The current work type is kept if it is still offered; otherwise the first one is taken.
         // An empty list leaves it unchanged.
-        if (WorkTypes.Count > 0 && !WorkTypes.Contains(SelectedWorkType))
-            SelectedWorkType = WorkTypes[0];
+        SelectedWorkType = WorkTypes.Count > 0 && !WorkTypes.Contains(workType) ? WorkTypes[0] : workType;
 
         RefreshTeacherFilter();
+        // The teacher is kept if one with the same name is still offered.
+        SelectedTeacher = FilteredTeachers.FirstOrDefault(t => t.FullName == teacherName);
     }
 
     private async Task LoadSettingsAsync()

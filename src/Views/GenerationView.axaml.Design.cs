@@ -38,9 +38,12 @@ public partial class GenerationView
         Grid.SetColumn(removeButton, 1);
         removeButton.Classes.Add("btn-compact");
         // The template sits inside the items control, so its DataContext is the file; the command
-        // is looked up on the element named RootView instead, whose DataContext holds the remove
-        // command.
-        removeButton.Bind(Button.CommandProperty, new Binding("DataContext.Files.RemoveSelectedCommand") { ElementName = "RootView" });
+        // is looked up on the enclosing GenerationView instead, whose DataContext holds the remove
+        // command. A template built in code has no name scope, so ElementName cannot be used.
+        removeButton.Bind(Button.CommandProperty, new Binding("DataContext.Files.RemoveSelectedCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(GenerationView) }
+        });
         // An empty binding passes the item itself, telling the command which file to remove.
         removeButton.Bind(Button.CommandParameterProperty, new Binding());
         grid.Children.Add(removeButton);

@@ -5,6 +5,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using ZenveVan.ApiStub;
 using ZenveVan.Mac;
+using ZenveVan.Mac.ViewModels;
+using ZenveVan.Mac.Views;
 using ZENVEVAN.Core.Interfaces;
 using ZENVEVAN.Infrastructure.Services;
 
@@ -95,6 +97,17 @@ public sealed class ClientHost : IDisposable
     }
 
     private sealed record PaymentResultJson(string PaymentId);
+
+    /// <summary>A new user signed in, the shell started and shown in the main window, as the program starts it.</summary>
+    public async Task<(MainShellViewModel Shell, MainWindow Main)> ShowMainWindowAsync()
+    {
+        await SignInNewUserAsync();
+        var shell = Get<MainShellViewModel>();
+        await shell.InitializeAsync();
+        var main = new MainWindow { DataContext = shell };
+        main.Show();
+        return (shell, main);
+    }
 
     public void Dispose() => Services.Dispose();
 }

@@ -1,5 +1,9 @@
 using System.IO.Compression;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using UglyToad.PdfPig.Core;
@@ -300,5 +304,34 @@ public class GenerationTests
         await vm.ExportZipCommand.ExecuteAsync(null);
         using var archive = ZipFile.OpenRead(zip);
         Assert.Equal([Path.GetFileName(temp), "заметки.txt"], archive.Entries.Select(e => e.FullName));
+    }
+
+    // Job: the page in the main window — attached files render as rows whose ✕ removes that file;
+    // leaving for «История» and coming back keeps the chosen work type and teacher.
+    [AvaloniaFact]
+    public async Task PageInWindow_RowRemovesItsFile_ReturnKeepsWorkTypeAndTeacher()
+    {
+        using var host = await ClientHost.StartAsync();
+        var (shell, main) = await host.ShowMainWindowAsync();
+        await shell.NavigateCommand.ExecuteAsync("generation");
+        var vm = shell.Generation;
+        vm.SelectedWorkType = "Эссе";
+        vm.SelectedTeacher = vm.FilteredTeachers.First(t => t.FullName == "Белов Сергей Павлович");
+        var dir = TempDir();
+        var (txt, md) = (Write(dir, "план.txt", "План"), Write(dir, "заметки.md", "# Заметки"));
+        vm.Files.AddFilesFromPaths([txt, md]);
+        Dispatcher.UIThread.RunJobs();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+
+        var remove = main.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "✕") && Equals(b.DataContext, txt));
+        remove.Command!.Execute(remove.CommandParameter);
+        Assert.Equal([md], vm.Files.Files);
+
+        await shell.NavigateCommand.ExecuteAsync("history");
+        await shell.NavigateCommand.ExecuteAsync("generation");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Эссе", vm.SelectedWorkType);
+        Assert.Equal("Белов Сергей Павлович", vm.SelectedTeacher?.FullName);
+        main.Close();
     }
 }

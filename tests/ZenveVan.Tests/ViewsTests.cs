@@ -18,11 +18,7 @@ public class ViewsTests
     public async Task EveryPageOfTheMainWindow_AndEveryWindow_Opens()
     {
         using var host = await ClientHost.StartAsync();
-        await host.SignInNewUserAsync();
-        var shell = host.Get<MainShellViewModel>();
-        await shell.InitializeAsync();
-        var main = new MainWindow { DataContext = shell };
-        main.Show();
+        var (shell, main) = await host.ShowMainWindowAsync();
 
         (string Route, Type View)[] pages =
         [

@@ -67,8 +67,10 @@ public sealed class WorkflowOrchestrator(
             var student = new Student { FullName = request.StudentName, Group = request.StudentGroup, Direction = request.StudentDirection };
             var teacher = new Teacher { FullName = request.TeacherName, Position = request.TeacherPosition, Faculty = request.TeacherFaculty };
             await export.ExportAsync(path, ExportFormat.Docx, student, teacher, work, text);
-            // 100 не сообщается: Progress<T> доставляет значение позже, и оно перезаписало бы
-            // итоговый статус, который вызывающий ставит сам по возвращении.
+            // Progress<T> доставляет значение через Post в контекст вызывающего; Yield ставит возврат
+            // в ту же очередь после отчёта 85, так что итоговый статус вызывающего всегда последний.
+            // 100 не сообщается: вызывающий ставит его сам по возвращении.
+            await Task.Yield();
             return new GenerationResult { GeneratedText = text, TempDocxPath = path };
         }
         finally
