@@ -39,7 +39,7 @@ public class App : Application
       .Build();
 
     string logDir = Path.Combine(
-      Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+      Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
       "ZenveVan",
       "logs");
     // Creates the log folder up front so the file sink has somewhere to write on first run.
@@ -64,6 +64,14 @@ public class App : Application
     // Expired cache files are removed before any worker or screen starts, so none of them can read
     // stale entries.
     _services.GetRequiredService<IHistoryLocalCacheCleanup>().CleanupExpiredFiles();
+
+    // A command that fails on the UI thread, such as a link with no system opener, is logged and
+    // told to the user instead of ending the program.
+    Avalonia.Threading.Dispatcher.UIThread.UnhandledException += (_, e) =>
+    {
+      _services.GetRequiredService<IErrorHandler>().Handle(e.Exception);
+      e.Handled = true;
+    };
 
     _services.GetRequiredService<ZENVEVAN.Infrastructure.Moderation.SuggestionSyncBackgroundWorker>().Start();
     _services.GetRequiredService<ZENVEVAN.Infrastructure.Services.ModeratorGrantNotificationWorker>().Start();

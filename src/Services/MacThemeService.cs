@@ -55,9 +55,11 @@ public sealed class MacThemeService : IDisposable
     {
         _mode = mode;
         ApplyForMode();
-        await _settings.LoadAsync().ConfigureAwait(false);
+        // No ConfigureAwait(false): ThemeChanged is raised on the caller's (UI) thread, where its
+        // handlers update bound properties.
+        await _settings.LoadAsync();
         _settings.Set(SettingsKey, mode.ToString());
-        await _settings.SaveAsync().ConfigureAwait(false);
+        await _settings.SaveAsync();
         ThemeChanged?.Invoke(this, EventArgs.Empty);
     }
 

@@ -57,7 +57,7 @@ public partial class HomeViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Computed from BallotBalance, so it only refreshes when raised by hand, as RefreshAsync does.
+    /// Computed from BallotBalance and raised with it, so the card follows every balance change.
     /// </summary>
     public string BalanceLabel => $"{BallotBalance} баллов";
 
@@ -65,6 +65,7 @@ public partial class HomeViewModel : ViewModelBase
     private bool _isLoading;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(BalanceLabel))]
     private int _ballotBalance;
 
     [RelayCommand]

@@ -122,6 +122,16 @@ public class ShellTests
         home.NavigateCommand.Execute(home.RecentItems[0].NavigateRoute);
         await WaitUntilAsync(() => shell.CurrentPage is HistoryHubViewModel);
         Assert.Equal("История", shell.PageTitle);
+
+        // The home card follows a balance change as the sidebar does, without «Обновить».
+        var window = new Window { Content = new HomeView { DataContext = home } };
+        window.Show();
+        await host.CreditAsync(100);
+        await shell.Ballot.RefreshAsync();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(balance + 100, shell.BallotBalance);
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == $"{balance + 100} баллов");
+        window.Close();
     }
 
     [AvaloniaFact]

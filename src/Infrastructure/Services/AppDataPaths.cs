@@ -8,7 +8,7 @@ public static class AppDataPaths
         get
         {
             var dir = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
                 "ZenveVan");
             Directory.CreateDirectory(dir);
             return dir;
