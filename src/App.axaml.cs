@@ -38,10 +38,7 @@ public class App : Application
       .AddJsonFile("appsettings.json", optional: false, reloadOnChange: false)
       .Build();
 
-    string logDir = Path.Combine(
-      Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
-      "ZenveVan",
-      "logs");
+    string logDir = Path.Combine(ZENVEVAN.Infrastructure.Services.AppDataPaths.Root, "logs");
     // Creates the log folder up front so the file sink has somewhere to write on first run.
     Directory.CreateDirectory(logDir);
 
