@@ -72,10 +72,11 @@ public sealed class MacAssistantSubscriptionUiAccessService : IAssistantSubscrip
         }
 
         // Any failure of the access request, cancellation included, is swallowed and replaced by
-        // the local estimate, so the cache always gets an entry.
+        // the local estimate, so the cache always gets an entry. The await resumes on the caller's
+        // (UI) thread, where the cache is read and cleared and listeners update bindings.
         try
         {
-            var access = await _client.GetTaskAccessAsync(taskType, cancellationToken).ConfigureAwait(false);
+            var access = await _client.GetTaskAccessAsync(taskType, cancellationToken);
             _featureCache[featureKey] = MapAccess(access);
         }
         catch

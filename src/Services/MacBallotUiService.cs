@@ -117,7 +117,7 @@ public sealed class MacBallotUiService : IBallotUiService
         try
         {
             var request = new { ballots = package.Ballots, amountRub = package.PriceRub };
-            var createResponse = await ApiClient.PostAsJsonAsync("/api/payment/create", request, cancellationToken);
+            using var createResponse = await ApiClient.PostAsJsonAsync("/api/payment/create", request, cancellationToken);
 
             if (!createResponse.IsSuccessStatusCode)
             {
@@ -166,7 +166,7 @@ public sealed class MacBallotUiService : IBallotUiService
                 for (var i = 0; i < 30; i++)
                 {
                     await Task.Delay(2000, cancellationToken);
-                    var statusResponse = await ApiClient.GetAsync(
+                    using var statusResponse = await ApiClient.GetAsync(
                         "/api/payment/status/" + Uri.EscapeDataString(paymentId), cancellationToken);
 
                     if (statusResponse.IsSuccessStatusCode)

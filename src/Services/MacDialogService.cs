@@ -17,14 +17,14 @@ public sealed class MacDialogService : IDialogService
     }
 
     /// <summary>
-    /// Synchronous wrappers block on the async picker; calling them on the UI thread can deadlock
-    /// while the picker waits for that thread.
+    /// Synchronous wrappers wait for the async picker; on the UI thread, which the picker needs, a
+    /// nested frame keeps that thread working meanwhile.
     /// </summary>
     public string[]? OpenFileDialog(string filter, bool multiselect)
-        => OpenFileDialogAsync(filter, multiselect).GetAwaiter().GetResult();
+        => UiThreadWait.Wait(OpenFileDialogAsync(filter, multiselect));
 
     public string? SaveFileDialog(string filter, string defaultFileName)
-        => SaveFileDialogAsync(filter, defaultFileName).GetAwaiter().GetResult();
+        => UiThreadWait.Wait(SaveFileDialogAsync(filter, defaultFileName));
 
     public async Task<string[]?> OpenFileDialogAsync(string filter, bool multiselect, CancellationToken cancellationToken = default)
     {

@@ -29,10 +29,10 @@ public sealed class MacMessageBoxService : IMessageBoxService
     public void ShowError(string message, string? caption = null) => _ = ShowErrorAsync(message, caption);
 
     /// <summary>
-    /// Blocks the calling thread until the user answers. On the UI thread the dialog's own
-    /// completion needs that thread, so this sync wrapper can hang there.
+    /// Returns once the user answers. On the UI thread a nested frame keeps the dialog working
+    /// while this waits; any other thread is blocked until then.
     /// </summary>
-    public bool ShowConfirmation(string message, string? caption = null) => ShowConfirmationAsync(message, caption).GetAwaiter().GetResult();
+    public bool ShowConfirmation(string message, string? caption = null) => UiThreadWait.Wait(ShowConfirmationAsync(message, caption));
 
     public Task<bool> ShowConfirmationAsync(string message, string? caption = null)
         => ShowYesNoAsync(message, caption ?? "ZenveVan");

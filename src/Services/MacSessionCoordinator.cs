@@ -47,8 +47,9 @@ public sealed class MacSessionCoordinator
     {
         try
         {
-            // Failure here is logged at debug level only, so logout always continues.
-            await _services.GetRequiredService<ClientSessionNotifications>().StopAsync().ConfigureAwait(false);
+            // Failure here is logged at debug level only, so logout always continues. The await
+            // stays on the UI thread, where the login window is then created.
+            await _services.GetRequiredService<ClientSessionNotifications>().StopAsync().ConfigureAwait(true);
         }
         catch (Exception ex)
         {

@@ -127,7 +127,7 @@ public sealed class MacSparkleUpdateService : IAutoUpdateService
             }
 
             var current = Assembly.GetExecutingAssembly().GetName().Version ?? new Version(1, 0, 0);
-            if (remote <= new Version(current.Major, current.Minor, current.Build))
+            if (remote <= current)
             {
                 SetStatus(UpdateStatus.UpToDate, "Установлена последняя версия");
                 return;

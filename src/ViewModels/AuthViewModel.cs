@@ -107,17 +107,13 @@ public partial class AuthViewModel : ViewModelBase
         IsLoading = true;
         try
         {
-            // A false result from the service leaves ErrorMessage empty, so the user sees no
-            // feedback.
+            // A false result from the service is told to the user like a refused password.
             if (await _auth.LoginAsync(Email, Password))
             {
-                // The email is saved only after a successful login. Unticking RememberMe leaves an
-                // earlier saved value in place.
-                if (RememberMe)
-                {
-                    _settings.Set("RememberedEmail", Email);
-                    await _settings.SaveAsync();
-                }
+                // The email is saved only after a successful login; with RememberMe unticked an
+                // earlier saved value is cleared.
+                _settings.Set("RememberedEmail", RememberMe ? Email : string.Empty);
+                await _settings.SaveAsync();
 
                 // Analytics is fire-and-forget so that a slow or failing tracker never delays or
                 // blocks sign-in.
@@ -127,6 +123,10 @@ public partial class AuthViewModel : ViewModelBase
                     ["client"] = "avalonia",
                 });
                 Authenticated?.Invoke();
+            }
+            else
+            {
+                ErrorMessage = "Неверный email или пароль.";
             }
         }
         catch (Exception ex)

@@ -453,9 +453,8 @@ public partial class MainShellViewModel : ViewModelBase
                 break;
         }
 
-        // IsShellPageVisible is computed from IsGenerationPage and raises no change of its own, so
-        // every path that changes IsGenerationPage has to raise it by hand. The assistant branches
-        // above return before reaching this line.
+        // IsShellPageVisible is computed from IsGenerationPage, whose change raises it too; the
+        // assistant branches above, which return before this line, rely on that.
         OnPropertyChanged(nameof(IsShellPageVisible));
     }
 
@@ -553,6 +552,7 @@ public partial class MainShellViewModel : ViewModelBase
     private string _themeToggleLabel = "Тема";
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsShellPageVisible))]
     private bool _isGenerationPage;
 
     [ObservableProperty]
@@ -650,8 +650,8 @@ public partial class MainShellViewModel : ViewModelBase
             UiThemeMode.Dark => "Тёмная тема",
             UiThemeMode.Light => "Светлая тема",
             _ => Application.Current?.RequestedThemeVariant == ThemeVariant.Light
-                ? "Тёмная тема"
-                : "Светлая тема"
+                ? "Светлая тема"
+                : "Тёмная тема"
         };
     }
 }

@@ -134,6 +134,9 @@ public sealed class BillingTests
         var panel = new Window { Content = new SubscriptionPremiumPanel { DataContext = analysis } };
         panel.Show();
         var gate = analysis.Subscription;
+        // The access service answers on the UI thread, where the gate's bindings and its cache are used.
+        var answers = new List<bool>();
+        host.Get<IAssistantSubscriptionUiAccess>().AccessChanged += (_, _) => answers.Add(Dispatcher.UIThread.CheckAccess());
         await gate.RefreshAsync();
         Assert.True(gate.ShowPaywall);
         Assert.False(gate.CanRun());
@@ -150,6 +153,8 @@ public sealed class BillingTests
         Assert.False(gate.CanRun());
         Assert.True(gate.ShowLimitExhausted);
         Assert.Equal(("Лимит использования подписки исчерпан.", "Использовано 20 из 20"), (gate.StatusLine, gate.UsageLine));
+        Assert.All(answers, Assert.True);
+        Assert.NotEmpty(answers);
         panel.Close();
     }
 

@@ -111,6 +111,13 @@ public class ShellTests
         Assert.InRange(home.RecentItems.Count, 1, 6);
         Assert.Equal("Рынок труда молодёжи", home.RecentItems[0].Title);
 
+        // What a binding of IsShellPageVisible last heard, from the generation page to each other one.
+        var shellPageShown = shell.IsShellPageVisible;
+        shell.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(shell.IsShellPageVisible))
+                shellPageShown = shell.IsShellPageVisible;
+        };
         foreach (var action in home.QuickActions)
         {
             shell.PageTitle = "";
@@ -118,6 +125,7 @@ public class ShellTests
             await WaitUntilAsync(() => shell.PageTitle != "");
             Assert.Equal(action.Route, shell.CurrentRoute);
             Assert.True(shell.IsGenerationPage || shell.CurrentPage is not HomeViewModel, action.Title);
+            Assert.True(!shell.IsGenerationPage == shellPageShown, action.Title);
         }
         home.NavigateCommand.Execute(home.RecentItems[0].NavigateRoute);
         await WaitUntilAsync(() => shell.CurrentPage is HistoryHubViewModel);

@@ -1,9 +1,11 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Xunit;
+using ZenveVan.Mac.Services;
 using ZenveVan.Mac.ViewModels;
 using ZenveVan.Mac.Views;
 using ZENVEVAN.Core.Interfaces;
@@ -56,6 +58,11 @@ public class ViewsTests
             Assert.True(window.IsVisible, window.GetType().Name);
             window.Close();
         }
+
+        // A confirmation asked synchronously on the UI thread shows its window and returns the answer clicked there.
+        using (Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => Dispatcher.UIThread.Post(() =>
+                   w.GetVisualDescendants().OfType<Button>().First(b => "Да".Equals(b.Content)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent)))))
+            Assert.True(new MacMessageBoxService().ShowConfirmation("Доступна версия 1.1.0. Открыть страницу загрузки?"));
         main.Close();
     }
 
