@@ -186,9 +186,8 @@ public partial class DefensePrepViewModel : AssistantPremiumViewModel
                 OnPropertyChanged(nameof(PreviewText));
                 OnPropertyChanged(nameof(CharCountLabel));
                 OnPropertyChanged(nameof(HasPreview));
-                // Only the browse command is refreshed here; the other commands are not re-queried
-                // on this path.
-                BrowseFileCommand.NotifyCanExecuteChanged();
+                // Every command is re-queried, so Estimate closes for the dropped text.
+                NotifyCommands();
                 return;
             }
 
@@ -302,7 +301,12 @@ public partial class DefensePrepViewModel : AssistantPremiumViewModel
         }
     }
 
-    [RelayCommand(CanExecute = nameof(HasResult))]
+    /// <summary>
+    /// Regenerating is another paid run, so it waits, like Prepare, for a running one to end.
+    /// </summary>
+    private bool CanRegenerate => HasResult && CanPrepare;
+
+    [RelayCommand(CanExecute = nameof(CanRegenerate))]
     private async Task RegenerateAsync() => await PrepareAsync().ConfigureAwait(true);
 
     [RelayCommand(CanExecute = nameof(HasResult))]
@@ -442,7 +446,7 @@ public partial class DefensePrepViewModel : AssistantPremiumViewModel
     partial void OnIsEstimatingChanged(bool value) => NotifyCommands();
     partial void OnIsRunningChanged(bool value) => NotifyCommands();
     /// <summary>
-    /// Regenerate and export use HasResult as their CanExecute, so its change must re-query them.
+    /// Regenerate and export depend on HasResult in their CanExecute, so its change must re-query them.
     /// </summary>
     partial void OnHasResultChanged(bool value) => NotifyCommands();
 }

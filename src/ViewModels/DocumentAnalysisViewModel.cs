@@ -141,7 +141,7 @@ public partial class DocumentAnalysisViewModel : AssistantPremiumViewModel
                 OnPropertyChanged(nameof(PreviewText));
                 OnPropertyChanged(nameof(CharCountLabel));
                 OnPropertyChanged(nameof(HasPreview));
-                BrowseFileCommand.NotifyCanExecuteChanged();
+                NotifyCommands();
                 return;
             }
 
@@ -430,6 +430,7 @@ public partial class DocumentAnalysisViewModel : AssistantPremiumViewModel
         BrowseFileCommand.NotifyCanExecuteChanged();
         EstimateCommand.NotifyCanExecuteChanged();
         AnalyzeCommand.NotifyCanExecuteChanged();
+        OpenDefensePrepCommand.NotifyCanExecuteChanged();
         ExportMarkdownCommand.NotifyCanExecuteChanged();
         ExportDocxCommand.NotifyCanExecuteChanged();
     }

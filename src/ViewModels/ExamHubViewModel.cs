@@ -84,7 +84,12 @@ public partial class ExamHubViewModel : AssistantPremiumViewModel
     /// </summary>
     public bool CanGenerate => CanRunWhenSubscribed(HasAnyFormat && !IsTaskRunning && !IsEstimating);
 
-    [RelayCommand]
+    /// <summary>
+    /// A new file clears the results, so no file is taken while a run would refill them.
+    /// </summary>
+    private bool CanBrowseFile => !IsTaskRunning;
+
+    [RelayCommand(CanExecute = nameof(CanBrowseFile))]
     private async Task BrowseFileAsync()
     {
         var paths = await _dialogs.OpenFileDialogAsync(

@@ -245,10 +245,15 @@ public partial class KnowledgeBaseViewModel : AssistantPremiumViewModel
         if (SelectedCollection is null)
             return;
 
+        var collection = SelectedCollection;
         IsBusy = true;
         try
         {
-            var list = await _knowledge.GetDocumentsAsync(SelectedCollection.Id).ConfigureAwait(true);
+            var list = await _knowledge.GetDocumentsAsync(collection.Id).ConfigureAwait(true);
+            // A newer selection has already cleared the list for its own collection, so this
+            // answer is dropped.
+            if (!ReferenceEquals(collection, SelectedCollection))
+                return;
             foreach (var doc in list)
                 Documents.Add(doc);
         }
@@ -277,6 +282,8 @@ public partial class KnowledgeBaseViewModel : AssistantPremiumViewModel
 
     partial void OnSelectedCollectionChanged(KnowledgeCollectionDto? value)
     {
+        // The add, search and ask gates read the selection, also when no load toggles IsBusy.
+        NotifyCommands();
         // The setter cannot await, so the load is kept for callers that wait for it; exceptions are
         // caught inside the loader and routed to the error handler. Changing selection clears
         // documents, search hits and the answer before the new list arrives.

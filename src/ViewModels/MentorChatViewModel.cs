@@ -203,16 +203,23 @@ public partial class MentorChatViewModel : AssistantPremiumViewModel
     }
 
     /// <summary>
-    /// No try/catch here, so when run as a command an exception from GetThreadsAsync goes to the
-    /// command; callers inside try blocks handle it themselves.
+    /// A failed request goes to the error handler and leaves the list as it was, also when run as a
+    /// command.
     /// </summary>
     [RelayCommand(CanExecute = nameof(CanLoadThreads))]
     private async Task LoadThreadsAsync()
     {
-        var items = await _mentor.GetThreadsAsync().ConfigureAwait(true);
-        Threads.Clear();
-        foreach (var item in items)
-            Threads.Add(item);
+        try
+        {
+            var items = await _mentor.GetThreadsAsync().ConfigureAwait(true);
+            Threads.Clear();
+            foreach (var item in items)
+                Threads.Add(item);
+        }
+        catch (Exception ex)
+        {
+            await _errorHandler.HandleAsync(ex, "Не удалось загрузить диалоги").ConfigureAwait(true);
+        }
     }
 
     private async Task GeneratePlanAsync()
@@ -321,11 +328,16 @@ public partial class MentorChatViewModel : AssistantPremiumViewModel
             return;
         }
 
-        CurrentThreadId = SelectedThread.Id;
+        var thread = SelectedThread;
+        CurrentThreadId = thread.Id;
         IsBusy = true;
         try
         {
-            var messages = await _mentor.GetMessagesAsync(SelectedThread.Id).ConfigureAwait(true);
+            var messages = await _mentor.GetMessagesAsync(thread.Id).ConfigureAwait(true);
+            // A newer selection has already cleared the list for its own thread, so this answer is
+            // dropped.
+            if (!ReferenceEquals(thread, SelectedThread))
+                return;
             foreach (var msg in messages)
             {
                 Messages.Add(new MentorMessageItem { Role = msg.Role, Text = msg.Content });

@@ -176,12 +176,14 @@ public partial class PresentationWizardViewModel : AssistantPremiumViewModel
                 {
                     _notifications.ShowWarning(res.UserMessage);
                 }
-                // A failed attach clears the previous file as well, so the estimate and generate
-                // gates (which read _charCount) close at once rather than running on stale text.
+                // A failed attach clears the previous file and its estimate as well, so the estimate
+                // and generate gates (which read _charCount) close at once rather than running on
+                // stale text.
                 _selectedFilePath = null;
                 _previewText = string.Empty;
                 _plainText = string.Empty;
                 _charCount = 0;
+                EstimatedCost = 0;
                 NotifyUi();
                 return;
             }

@@ -178,6 +178,12 @@ public class AssistantTests
         Assert.Equal("Подготовка к защите завершена.", host.MessageBox.Shown[^1]);
         Assert.DoesNotContain(dp.QuestionItems, q => q.Contains("блокчейн"));
         Assert.Contains("Цифровые двойники", string.Join(" ", dp.QuestionItems.Concat(dp.AnswerItems)) + dp.ResultContent);
+
+        // «Перегенерировать» waits for a running preparation instead of starting a second paid one.
+        var running = dp.PrepareCommand.ExecuteAsync(null);
+        Assert.False(dp.RegenerateCommand.CanExecute(null));
+        await running;
+        Assert.True(dp.RegenerateCommand.CanExecute(null));
     }
 
     [Fact]

@@ -176,6 +176,13 @@ public class AssistantToolsTests
         await vm.CreateCollectionCommand.ExecuteAsync(null);
         await vm.LoadCollectionsCommand.ExecuteAsync(null);
         Assert.Equal("Химия", vm.SelectedCollection?.Name);
+
+        // Choosing another collection before the first one's documents arrive shows only its own.
+        var chemistry = vm.SelectedCollection!;
+        vm.SelectedCollection = vm.Collections.Single(c => c.Name == "Биология");
+        vm.SelectedCollection = chemistry;
+        await Settle(() => !vm.IsBusy);
+        Assert.Empty(vm.Documents);
     }
 
     [AvaloniaFact]
@@ -220,6 +227,19 @@ public class AssistantToolsTests
         await again.SendMessageCommand.ExecuteAsync(null);
         await WaitUntil(() => again.Messages.Count == 2);
         Assert.Equal(2, again.Threads.Count);
+
+        // Choosing another thread before the first one's messages arrive shows only its own.
+        var second = again.SelectedThread!;
+        again.SelectedThread = again.Threads.Single(t => t.Id != second.Id);
+        again.SelectedThread = second;
+        await Settle(() => !again.IsBusy);
+        Assert.Equal(2, again.Messages.Count);
+
+        // A failed reload of the threads is told to the user and keeps the list.
+        await host.Get<IAuthenticationService>().LogoutAsync();
+        await again.LoadThreadsCommand.ExecuteAsync(null);
+        Assert.StartsWith("Не удалось загрузить диалоги", host.MessageBox.Shown[^1]);
+        Assert.Equal(2, again.Threads.Count);
     }
 
     /// <summary>A signed-in user whose Student+ plan is paid (its bonus баллы pay for the runs).</summary>
@@ -239,6 +259,13 @@ public class AssistantToolsTests
         var path = Path.Combine(Directory.CreateTempSubdirectory("zenvevan-study-").FullName, "биология.txt");
         File.WriteAllText(path, StudyText);
         return path;
+    }
+
+    /// <summary>Waits for the condition, then lets any answer still on its way arrive.</summary>
+    private static async Task Settle(Func<bool> condition)
+    {
+        await WaitUntil(condition);
+        await Task.Delay(300);
     }
 
     private static async Task WaitUntil(Func<bool> condition)
