@@ -225,9 +225,9 @@ namespace ZenveVan.Mac.ViewModels
         {
             var extracted = new List<string>();
 
-            // One file failing to parse only produces a warning and does not stop the others.
-            // Empty or whitespace-only results are left out, so the returned list can be shorter
-            // than the file list.
+            // One file failing to parse only produces a warning and does not stop the others; a
+            // cancellation stops them all and reaches the caller. Empty or whitespace-only results
+            // are left out, so the returned list can be shorter than the file list.
             foreach (string path in Files)
             {
                 try
@@ -236,7 +236,7 @@ namespace ZenveVan.Mac.ViewModels
                     if (!string.IsNullOrWhiteSpace(content))
                         extracted.Add(content);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     _logger.LogWarning(ex, "Parse failed for {Path}", path);
                     _notifications.ShowWarning($"Не удалось прочитать {Path.GetFileName(path)}: {ex.Message}");

@@ -637,9 +637,16 @@ public partial class GenerationViewModel : ViewModelBase
         };
         var teacher = ResolveTeacherForExport();
         var workRequest = BuildWorkRequest();
-        // No catch here, so an export error goes up through the command instead of showing a
-        // notification.
-        await _exportService.ExportAsync(path, ExportFormat, student, teacher, workRequest, GeneratedText!);
+        // An export error (e.g. a locked or read-only file) is shown like the other commands' errors.
+        try
+        {
+            await _exportService.ExportAsync(path, ExportFormat, student, teacher, workRequest, GeneratedText!);
+        }
+        catch (Exception ex)
+        {
+            _notifications.ShowError("Не удалось сохранить файл: " + ex.Message);
+            return;
+        }
         _notifications.ShowInfo("Файл сохранён.");
 
         var saveEvent = ExportFormat switch
@@ -729,9 +736,9 @@ public partial class GenerationViewModel : ViewModelBase
     [RelayCommand]
     private async Task RegenerateAsync()
     {
-        // Does nothing before the first successful run; otherwise it builds a new request from the
-        // current fields, not from _lastRequest.
-        if (_lastRequest is not null)
+        // Does nothing before the first successful run or while a run is going; otherwise it
+        // builds a new request from the current fields, not from _lastRequest.
+        if (_lastRequest is not null && !IsGenerating)
             await GenerateAsync();
     }
 

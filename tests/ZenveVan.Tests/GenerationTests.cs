@@ -154,6 +154,10 @@ public class GenerationTests
         foreach (var marker in new[] { "Docx marker", "Pdf marker", "Txt marker", "Rtf marker заметка" })
             Assert.Contains(marker, texts);
         Assert.Contains(host.MessageBox.Shown, m => m.StartsWith("Не удалось прочитать old.doc"));
+        // A cancelled extraction stops at once: no warning per file, and the caller learns of it.
+        var warned = host.MessageBox.Shown.Count;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => files.ExtractTextsAsync(new CancellationToken(true)));
+        Assert.Equal(warned, host.MessageBox.Shown.Count);
 
         files.AddFilesFromPaths([Write(dir, "extra.txt", "extra")]);
         Assert.Contains("Достигнут лимит файлов (5).", host.MessageBox.Shown);
@@ -264,6 +268,13 @@ public class GenerationTests
         Assert.NotEqual(first, vm.GeneratedText);
         Assert.Contains("цифровых навыках выпускников", vm.GeneratedText);
         Assert.True(vm.BallotBalance < balance);
+
+        // «Повторить» while a run is going starts no second one beside it.
+        var shown = host.MessageBox.Shown.Count;
+        var running = vm.GenerateCommand.ExecuteAsync(null);
+        await vm.RegenerateCommand.ExecuteAsync(null);
+        await running;
+        Assert.Equal(["Работа сгенерирована."], host.MessageBox.Shown.Skip(shown));
     }
 
     // Job: save as DOCX and Markdown, preview, open the DOCX, ZIP with the attachments.
@@ -290,6 +301,10 @@ public class GenerationTests
         await vm.SaveCommand.ExecuteAsync(null);
         Assert.StartsWith($"# {Theme}", File.ReadAllText(md));
         Assert.Contains("# Введение", File.ReadAllText(md));
+        // A place that cannot be written (the name is a folder's) is told, not thrown.
+        host.Dialogs.SaveAnswers.Enqueue(Directory.CreateDirectory(Path.Combine(dir, "папка.md")).FullName);
+        await vm.SaveCommand.ExecuteAsync(null);
+        Assert.StartsWith("Не удалось сохранить файл: ", host.MessageBox.Shown[^1]);
 
         await vm.PreviewDocxCommand.ExecuteAsync(null);
         var preview = host.Launcher.Opened.Last();
