@@ -452,10 +452,6 @@ public partial class MainShellViewModel : ViewModelBase
                 IsGenerationPage = true;
                 break;
         }
-
-        // IsShellPageVisible is computed from IsGenerationPage, whose change raises it too; the
-        // assistant branches above, which return before this line, rely on that.
-        OnPropertyChanged(nameof(IsShellPageVisible));
     }
 
     private async Task NavigateLegacyAsync(string? page)
@@ -474,7 +470,6 @@ public partial class MainShellViewModel : ViewModelBase
                 CurrentRoute = AppRoute.Dictionaries;
                 PageTitle = "Справочники";
                 IsGenerationPage = false;
-                OnPropertyChanged(nameof(IsShellPageVisible));
                 break;
             case "feedback":
                 await _moderation.LoadFeedbackAsync();
@@ -486,7 +481,6 @@ public partial class MainShellViewModel : ViewModelBase
                 CurrentRoute = AppRoute.Feedback;
                 PageTitle = "Поддержка";
                 IsGenerationPage = false;
-                OnPropertyChanged(nameof(IsShellPageVisible));
                 break;
             case "settings":
                 await _settings.InitializeAsync();
@@ -494,7 +488,6 @@ public partial class MainShellViewModel : ViewModelBase
                 CurrentRoute = AppRoute.Settings;
                 PageTitle = "Аккаунт";
                 IsGenerationPage = false;
-                OnPropertyChanged(nameof(IsShellPageVisible));
                 break;
         }
     }
